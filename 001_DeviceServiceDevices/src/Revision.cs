@@ -1,75 +1,84 @@
 using System;
 using System.Linq;
 using System.Text;
+using System.Threading;
 
 namespace DeviceService.Devices
 {
-    /// <summary>
-    /// Class representation of the UCB 'Revision' Command format.
-    /// reads machineId and firmwareRelease from machine
-    /// </summary>
-    public class Revision : UCBCommand, iUCBCommand
-    {
-        public Revision()
-        {
-            Completed = false;
-            Etx = false;
-            Name = "Revision";
-            Timeout = 1000;
-            commandTimeout = new System.Threading.AutoResetEvent(false);
-        }
+	/// <summary>
+	/// Reads the firmware revision. The reply is a dash-separated id whose last segment is the
+	/// release.
+	/// </summary>
+	public class Revision : UCBCommand, iUCBCommand
+	{
 
-        public override string GetCommand()
-        {
-            return string.Format("\x02revision?\r\n");
-        }
+		public Revision()
+		{
+			this.Completed = false;
+			this.Etx = false;
+			this.Name = "Read Software Revision";
+			this.Timeout = 1000;
+			this.commandTimeout = new AutoResetEvent(false);
+		}
 
-        public iUCBResponse GetResult()
-        {
-            RevisionResult resultObject = null;
+		public override string GetCommand()
+		{
+			return "\u0002REV?\r\n";
+		}
 
-            commandTimeout.WaitOne(Timeout);
-            if (!Completed)
-            {
-                TimedOut = true;
-                logger.Error($"{Name} Command Timed Out - return null");
-            }
-            else
-            {
-                try
-                {
-                    // Drops an 11-byte header and a 4-byte trailer; the payload is
-                    // machineId;firmwareRelease.
-                    byte[] result = new byte[response.Length - 15];
-                    Buffer.BlockCopy(response, 11, result, 0, response.Length - 15);
+		public iUCBResponse GetResult()
+		{
+			RevisionResult result = null;
 
-                    string strResult = System.Text.Encoding.ASCII.GetString(result);
+			this.commandTimeout.WaitOne(this.Timeout);
 
-                    string[] releaseArray = strResult.Split(';');
+			if (!this.Completed)
+			{
+				this.TimedOut = true;
+				logger.Error(this.Name + " Command Timed Out - return null");
+			}
+			else
+			{
+				try
+				{
+					// Five bytes are skipped before the payload, so a reply of five bytes or fewer
+					// yields a null result.
+					if (this.response.Length > 5)
+					{
+						byte[] dest = new byte[this.response.Length - 5];
+						Buffer.BlockCopy(this.response, 5, dest, 0, this.response.Length - 5);
 
-                    // A payload with no semicolon makes releaseArray[1] throw, which is logged and
-                    // gives a null result.
-                    resultObject = new RevisionResult
-                    {
-                        Response = strResult,
-                        MachineId = (!string.IsNullOrEmpty(releaseArray[0])) ? releaseArray[0] : string.Empty,
-                        FirmwareRelease = (!string.IsNullOrEmpty(releaseArray[1])) ? releaseArray[1] : string.Empty
-                    };
-                }
-                catch (Exception ex)
-                {
-                    logger.Error(ex, $"An unhandled exception has occurred while running UCB Command: {Name}");
-                }
-            }
+						string s1 = Encoding.ASCII.GetString(dest);
 
-            return resultObject;
-        }
-    }
+						// Strips the trailing CR/LF.
+						s1 = s1.Remove(s1.Length - 2);
 
-    public class RevisionResult : iUCBResponse
-    {
-        public string Response { get; set; }
-        public string MachineId { get; set; }
-        public string FirmwareRelease { get; set; }
-    }
+						string[] parsedPart = s1.Split('-');
+
+						// For example, "A-B-12" gives MachineId "A B" and FirmwareRelease "12".
+						// With no dash, MachineId is empty.
+						result = new RevisionResult
+						{
+							Response = s1,
+							MachineId = String.Join(' ', parsedPart.SkipLast(1).ToArray()),
+							FirmwareRelease = parsedPart.Last()
+						};
+					}
+				}
+				catch (Exception ex)
+				{
+					logger.Error(ex, $"An unhandled exception has occurred while running UCB Command: { this.Name }");
+				}
+			}
+
+			return result;
+		}
+	}
+
+	public class RevisionResult : iUCBResponse
+	{
+		public string Response { get; set; }
+		public string MachineId { get; set; }
+		public string FirmwareRelease { get; set; }
+	}
 }

@@ -1,131 +1,145 @@
 using System;
+using System.Linq;
 using System.Text;
+using System.Threading;
 
 namespace DeviceService.Devices
 {
-    /// <summary>
-    /// Class representation of the UCB 'sell' Command format.
-    /// submits sell command to machine
-    /// </summary>
-    public class Sell : UCBCommand, iUCBCommand
-    {
-        public Sell(object[] objParams)
-        {
-            this.objParams = objParams;
-            Completed = false;
-            Etx = false;
-            Name = "Sell";
-            // A sale waits up to 20 s, then gets one more 1.8 s grace wait below before giving up.
-            Timeout = 20000;
-            commandTimeout = new System.Threading.AutoResetEvent(false);
-        }
+	/// <summary>
+	/// Vends one selection, with an optional price. The board can send several progress replies,
+	/// and only a final status completes the command.
+	/// </summary>
+	public class Sell : UCBCommand, iUCBCommand
+	{
+		
+		/// <summary>
+		/// Raised for every progress reply, including non-final ones, on the serial receive thread.
+		/// </summary>
+		public event EventHandler<UCBMachineStatus> SellStatusChanged;
 
-        public override string GetCommand()
-        {
-            return string.Format($"\x02sell;{objParams[0]}\r\n");
-        }
+		public Sell(object[] objParams)
+		{
+			this.objParams = objParams;
+			this.Completed = false;
+			this.Etx = false;
+			this.Name = "Sell";
+			this.Timeout = 45000;
+			this.commandTimeout = new AutoResetEvent(false);
+		}
 
-        public iUCBResponse GetResult()
-        {
-            SellResult resultObject = null;
+		public override string GetCommand()
+		{
+			// With two params the format is "sell;selection;price". Otherwise only the selection
+			// is sent and the board's own price applies.
+			if (this.objParams.Length > 1)
+			{
+				return String.Format("\u0002sell;{0};{1}\r\n", this.objParams);
+			}
+			else
+			{
+				return String.Format("\u0002sell;{0}\r\n", this.objParams);
+			}
+		}
 
-            commandTimeout.WaitOne(Timeout);
-            if (!Completed)
-            {
-                TimedOut = true;
+		/// <summary>
+		/// Overrides the base so that intermediate statuses keep the command pending. Returning
+		/// false stops VEUCB from releasing its wait.
+		/// </summary>
+		public override bool SetResponse(byte[] response)
+		{
+			bool result = false;
 
-                logger.Error($"{Name} Command Timed Out - trying again...");
-                //get result again immediately
-                commandTimeout.WaitOne(1800);
-                if (!Completed)
-                {
-                    logger.Error($"{Name} Internal retry failed, ending command");
-                }
-                else
-                {
-                    //within second timeout so build response
-                    try
-                    {
-                        // Drops a 35-byte header and a 2-byte trailer; the payload is
-                        // status;credit[;secondary status], with credit in cents.
-                        byte[] result = new byte[response.Length - 37];
-                        Buffer.BlockCopy(response, 35, result, 0, response.Length - 37);
+			UCBMachineStatus[] finalStatus = { 
+				UCBMachineStatus.SELECTION_OK,
+				UCBMachineStatus.SELECTION_FAILED,
+				UCBMachineStatus.SELECTION_LOCKED,
+				UCBMachineStatus.SELECTION_NOT_AVAILABLE,
+				UCBMachineStatus.SELECTION_ISUFFICIENT_FUNDS,
+				UCBMachineStatus.UNKNOWN };
 
-                        string strResult = System.Text.Encoding.ASCII.GetString(result);
+			this.response = response;
 
-                        string[] sellArray = strResult.Split(';');
+			var responseMixedCase = Encoding.ASCII.GetString(response);
+			var sSell = this.objParams.Length == 2 ? String.Format("Selection:{0} Price:{1}", this.objParams) : String.Format("Selection: {0} Price: Default", this.objParams);
+			// The tenth character of the reply holds the status code, which is the same byte
+			// GetResult reads at offset 8 plus 1. A reply shorter than ten characters throws into
+			// VEUCB's receive handler.
+			UCBMachineStatus sResult = VEUCB.ParseMachineStatus(responseMixedCase.Substring(9, 1));
 
-                        int credit = 0;
-                        if (!string.IsNullOrEmpty(sellArray[1]) && !Int32.TryParse(sellArray[1], out credit))
-                        {
-                            credit = 0;
-                        }
+			logger.Info(sResult.ToString() + " - " + sSell);
 
-                        // sellArray[2] throws when only two fields arrive, so in this path a
-                        // two-field reply is logged as an error and gives null.
-                        logger.Info($"Sell data parsed: {sellArray[0]} | {((decimal)credit / 100m).ToString("C")} | {sellArray[2]}");
+			if (this.SellStatusChanged != null)
+				this.SellStatusChanged(this, sResult);
 
-                        resultObject = new SellResult
-                        {
-                            Response = strResult,
-                            //temporary workaround until accepted selections occur while a secondary event occurs concurrently
-                            Status = (sellArray.Length > 2) ? UCBMachineStatus.VEND_WAIT : Enum.Parse<UCBMachineStatus>(sellArray[0].ToUpper()),                            
-                            Credit = ((decimal)credit / 100m),
-                            SecondaryStatus = (sellArray.Length > 2) ? Enum.Parse<UCBMachineStatus>(sellArray[2]) : UCBMachineStatus.IDLE
-                        };
-                    }
-                    catch (Exception ex)
-                    {
-                        logger.Error(ex, $"An unhandled exception has occurred while running UCB Command: {Name}");
-                    }
-                }
-            }
-            else
-            {
-                
-                try
-                {
-                    byte[] result = new byte[response.Length - 37];
-                    Buffer.BlockCopy(response, 35, result, 0, response.Length - 37);
+			// UNKNOWN counts as final, so an unparseable status still ends the 45 s wait.
+			if (finalStatus.Contains(sResult))
+			{
+				this.Completed = true;
+				this.commandTimeout.Set();
+				result = true;
+			}
 
-                    string strResult = System.Text.Encoding.ASCII.GetString(result);
+			return result;
+		}
 
-                    string[] sellArray = strResult.Split(';');
+		public iUCBResponse GetResult()
+		{
+			SellResult result = null;
 
-                    int credit = 0;
-                    if (!string.IsNullOrEmpty(sellArray[1]) && !Int32.TryParse(sellArray[1], out credit))
-                    {
-                        credit = 0;
-                    }
+			this.commandTimeout.WaitOne(this.Timeout);
 
-                    resultObject = new SellResult
-                    {
-                        Response = strResult,
-                        //temporary workaround until accepted selections occur while a secondary event occurs concurrently
-                        Status = (sellArray.Length > 2) ? UCBMachineStatus.VEND_WAIT : Enum.Parse<UCBMachineStatus>(sellArray[0].ToUpper()),
-                        Credit = ((decimal)credit / 100m),
-                        SecondaryStatus = (sellArray.Length > 2) ? Enum.Parse<UCBMachineStatus>(sellArray[2]) : UCBMachineStatus.IDLE
-                    };
-                }
-                catch (Exception ex)
-                {
-                    logger.Error(ex, $"An unhandled exception has occurred while running UCB Command: {Name}");
-                }
-            }
+			if (!this.Completed)
+			{
+				this.TimedOut = true;
+				logger.Error(this.Name + " Command Timed Out - return null");
+			}
+			else
+			{
+				try
+				{
+					// Eight header bytes and the CR/LF are removed. Field 0 is status, field 1 is
+					// credit in cents, and field 2 is an optional secondary status.
+					byte[] dest = new byte[this.response.Length - 10];
+					Buffer.BlockCopy(this.response, 8, dest, 0, this.response.Length - 10);
 
-            // The null-conditional keeps this log line from throwing when parsing failed or the
-            // call timed out.
-            logger.Info($"Sell response string: {resultObject?.Response}");
+					string s1 = Encoding.ASCII.GetString(dest);
 
-            return resultObject;
-        }
-    }
+					string[] arrResult = s1.Split(';');
 
-    public class SellResult : iUCBResponse
-    {
-        public string Response { get; set; }
-        public UCBMachineStatus Status { get; set; }
-        public decimal Credit { get; set; }
-        public UCBMachineStatus SecondaryStatus { get; set; }
-    }
+					var availableCredit = 0;
+					if (!String.IsNullOrEmpty(arrResult[1]))
+					{
+						if (!Int32.TryParse(arrResult[1], out availableCredit))
+							availableCredit = 0;
+					}
+
+					result = new SellResult
+					{
+						Status = VEUCB.ParseMachineStatus(arrResult[0]?.Substring(1, 1)),
+						Credit = (decimal)availableCredit / 100,
+					};
+
+					// The secondary status field is optional.
+					if (arrResult.Length > 2 && arrResult[2].Contains("S"))
+					{
+						result.SecondaryStatus = VEUCB.ParseMachineStatus(arrResult[2]?.Substring(1, 1));
+					}
+				}
+				catch (Exception ex)
+				{
+					logger.Error(ex, $"An unhandled exception has occurred while running UCB Command: { this.Name }");
+				}
+			}
+
+			return result;
+		}
+	}
+
+	public class SellResult : iUCBResponse
+	{
+		public string Response { get; set; }
+		public UCBMachineStatus Status { get; set; }
+		public decimal Credit { get; set; }
+		public UCBMachineStatus SecondaryStatus { get; set; }
+	}
 }

@@ -260,7 +260,7 @@ namespace DeviceService
                 {
                     // The first element of the split is the runtime name and the second is its
                     // version, for example Microsoft.NETCore.App 6.0.x.
-                    string[] output = ShellHelper.Bash("sudo /home/veii/dotnet/dotnet --list-runtimes | grep Microsoft.NETCore.App").Split(new Char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                    string[] output = ShellHelper.Bash("sudo /home/veii/dotnet/dotnet --list-runtimes 2>&1 | grep -e Microsoft.NETCore.App -e sudo").Split(new Char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                     if (output != null && output.Length > 1)
                     {
                         // If the output contains the word sudo (for example a sudo error message),
@@ -303,8 +303,7 @@ namespace DeviceService
                 {
                     // The awk filter takes column 4 (free) of the Mem row of free -m, so the value
                     // is in megabytes.
-                    string strmem = ShellHelper.Bash(
-                        string.Format(@"awk '/^Mem/ {print $4}' <(free -m)")); 
+                    string strmem = ShellHelper.Bash(@"awk '/^Mem/ {print $4}' <(free -m)");
 
                     // With valueOnly the bare number is returned, so callers can parse it;
                     // otherwise " MB" is appended.
