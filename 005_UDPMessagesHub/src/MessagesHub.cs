@@ -67,9 +67,8 @@ namespace UDPMessagesHub
                     {
                         try
                         {
-                            // ReceiveAsync is not given the token, so a pending receive keeps the
-                            // loop alive until another datagram arrives.
-                            message = await udpClient.ReceiveAsync();
+                            // The token ends a pending receive, so Stop ends the loop at once.
+                            message = await udpClient.ReceiveAsync(cts.Token);
                             if (message.Buffer != null && message.Buffer.Length > 0)
                             {
                                 MessageUpdate?.Invoke(this, Encoding.UTF8.GetString(message.Buffer));
@@ -79,7 +78,7 @@ namespace UDPMessagesHub
                         }
                         catch (Exception ex)
                         {
-                            if (ex is TaskCanceledException)
+                            if (ex is OperationCanceledException)
                             {
                                 logger.Info("UDP Messages Client was stopped");
                             }

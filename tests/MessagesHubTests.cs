@@ -1,0 +1,79 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using SecondScreen.Configuration;
+using SecondScreen.Database;
+using UDPMessagesHub;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("SecondScreenDb")]
+    public class MessagesHubTests
+    {
+        static int FreeUdpPort()
+        {
+            using var probe = new UdpClient(0);
+            return ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+        }
+
+        static string SendAndWait(MessagesHub hub, string text)
+        {
+            using var received = new ManualResetEventSlim();
+            string got = null;
+            EventHandler<string> handler = (s, e) => { got = e; received.Set(); };
+            hub.MessageUpdate += handler;
+            using var sender = new UdpClient();
+            for (int i = 0; i < 20 && !received.IsSet; i++)
+            {
+                sender.Send(Encoding.UTF8.GetBytes(text), new IPEndPoint(IPAddress.Loopback, hub.UDPPort));
+                received.Wait(250);
+            }
+            hub.MessageUpdate -= handler;
+            return got;
+        }
+
+        [Fact]
+        public void DatagramsRaiseMessageUpdateAndStopEndsTheListener()
+        {
+            var hub = new MessagesHub(new SecondScreenConfiguration { UDPPort = FreeUdpPort() });
+            hub.Start();
+            Assert.Equal("[{\"Canceled\":false}]", SendAndWait(hub, "[{\"Canceled\":false}]"));
+            hub.Stop();
+            // The port is released once the loop ends.
+            for (int i = 0; i < 40; i++)
+            {
+                try { using var again = new UdpClient(hub.UDPPort); break; } catch (SocketException) { Thread.Sleep(50); }
+            }
+            hub.Start();
+            Assert.Equal("second", SendAndWait(hub, "second"));
+            hub.Stop();
+        }
+
+        [Fact]
+        public void SettingsAreSeededAndReadBack()
+        {
+            EFDBContext.DbPath = Path.Combine(Path.GetTempPath(), $"ss-{Guid.NewGuid()}.db");
+            using (var db = new EFDBContext())
+            {
+                db.RunInitializer();
+                db.RunInitializer();
+                Assert.Equal(typeof(SecondScreenConfiguration).GetProperties().Length, db.Settings.Count());
+            }
+            var config = new SecondScreenConfiguration().LoadFromDB();
+            Assert.Equal(5001, config.UDPPort);
+            using (var db = new EFDBContext())
+            {
+                db.Settings.Find("UDPPort").Value = "6010";
+                db.Settings.Find("VengoEnabled").Value = "True";
+                db.SaveChanges();
+            }
+            config = new SecondScreenConfiguration().LoadFromDB();
+            Assert.Equal((6010, true), (config.UDPPort, config.VengoEnabled));
+        }
+    }
+}
