@@ -352,6 +352,11 @@ namespace VentureControlCenter.ViewModels
         public static MessageIcon Warning => new MessageIcon($"{iconLocation}WarningIcon.png");
     }
 
+    public enum DialogButtonType
+    {
+        OK
+    }
+
     public class DialogButton
     {
         public string Text { get; set; }
