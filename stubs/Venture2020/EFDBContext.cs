@@ -14,6 +14,15 @@ namespace Venture2020.Database
         /// </summary>
         public static string DbPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "Venture2020.db");
 
+        /// <summary>
+        /// The vending application creates its schema; this stand-in does it on first use.
+        /// </summary>
+        public EFDBContext()
+        {
+            lock (typeof(EFDBContext))
+                Database.EnsureCreated();
+        }
+
         public DbSet<Setting> Settings { get; set; }
         public DbSet<Product> Products { get; set; }
         public DbSet<ProductImage> ProductImages { get; set; }

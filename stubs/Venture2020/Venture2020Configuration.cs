@@ -12,7 +12,6 @@ namespace Venture2020.Configuration
         public Venture2020Configuration LoadFromDB()
         {
             using var db = new EFDBContext();
-            db.Database.EnsureCreated();
             var setting = db.Settings.Find(nameof(VerboseLoggingEnable));
             VerboseLoggingEnable = setting != null && bool.TryParse(setting.Value, out var verbose) && verbose;
             return this;

@@ -7,11 +7,9 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
 using static System.Net.Mime.MediaTypeNames;
-using iGO = DeviceService.iGO;
 using MiddlewareService.Extensions;
 using Newtonsoft.Json;
 using System.Security.Cryptography.X509Certificates;
-using PlanogramSlot = SecondScreen.Database.PlanogramSlot;
 using Product = Venture2020.Database.Product;
 using NLog;
 
