@@ -47,7 +47,7 @@ namespace Tests
                         Answers.TryAdd(path, "{}");
                     if (Answers.TryGetValue(path, out var answer))
                     {
-                        var bytes = Encoding.UTF8.GetBytes(answer as string ?? JsonConvert.SerializeObject(answer));
+                        var bytes = answer as byte[] ?? Encoding.UTF8.GetBytes(answer as string ?? JsonConvert.SerializeObject(answer));
                         context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                     }
                     else

@@ -90,7 +90,8 @@ namespace MiddlewareService
         {
             cts ??= new CancellationTokenSource();
             var token = cts.Token;
-            Task.Run(() =>
+            // Each task waits on its own thread, so the waits take no thread-pool threads.
+            Task.Factory.StartNew(() =>
             {
                 do
                 {
@@ -98,7 +99,7 @@ namespace MiddlewareService
                     catch (Exception ex) { logger.Error(ex, $"{name} failed"); }
                 }
                 while (!token.WaitHandle.WaitOne(interval));
-            });
+            }, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
         }
 
         #region HTTP

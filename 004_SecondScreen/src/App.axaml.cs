@@ -86,6 +86,16 @@ namespace SecondScreen
             // lifetime start before any service or the main window exists.
             Init();
 
+            // Closing the application stops the video player and the services.
+            if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+            {
+                desktop.Exit += (s, e) =>
+                {
+                    mainWindowViewModel?.HandleShutdown();
+                    StopServices();
+                };
+            }
+
             base.OnFrameworkInitializationCompleted();
         }
 

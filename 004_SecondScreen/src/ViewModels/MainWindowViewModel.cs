@@ -313,7 +313,7 @@ namespace SecondScreen.ViewModels
 
         private void CheckForPromotions(MessageType type)
         {
-            if (type == MessageType.NEW_PROMOTIONS)
+            if (type == MessageType.GET_PROMOTIONS)
             {
                 GetPromotions();
             }

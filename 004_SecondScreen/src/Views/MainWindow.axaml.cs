@@ -16,6 +16,8 @@ namespace SecondScreen.Views
             this.KeyUp += MainWindow_KeyUp; ;
         }
 
+        private void InitializeComponent() => Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
+
         private void MainWindow_Opened(object? sender, EventArgs e)
         {
             // DataContext is read once, on open; a view model assigned later never receives keys.
