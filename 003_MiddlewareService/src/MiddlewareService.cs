@@ -55,7 +55,9 @@ namespace MiddlewareService
         private readonly RunMode runMode;
         private readonly HttpClient http;
         private CancellationTokenSource cts;
-        private bool changed;
+        // Products and advertisements sync on separate threads, so each has its own flag.
+        private bool productsChanged;
+        private bool advertisementsChanged;
 
         public MiddlewareService(iDeviceService deviceService, SecondScreenConfiguration configuration)
         {
@@ -67,7 +69,6 @@ namespace MiddlewareService
 
         public void Start()
         {
-            cts = new CancellationTokenSource();
             RunHeartbeat(TimeSpan.FromMinutes(5));
             RunUpdateProducts(TimeSpan.FromMinutes(15));
             RunUpdateAdvertisements(TimeSpan.FromMinutes(15));
@@ -88,7 +89,8 @@ namespace MiddlewareService
         /// </summary>
         private void Repeat(TimeSpan interval, string name, Action work)
         {
-            cts ??= new CancellationTokenSource();
+            if (cts == null || cts.IsCancellationRequested)
+                cts = new CancellationTokenSource();
             var token = cts.Token;
             // Each task waits on its own thread, so the waits take no thread-pool threads.
             Task.Factory.StartNew(() =>
@@ -179,7 +181,7 @@ namespace MiddlewareService
 
         private void StoreProducts(List<ProductDTO> products, List<ProductImageDTO> images)
         {
-            changed = false;
+            productsChanged = false;
             if (runMode == RunMode.SECOND_SCREEN)
             {
                 using var db = new SS.EFDBContext();
@@ -197,7 +199,7 @@ namespace MiddlewareService
                 images.ForEach(i => AddOrUpdateProductImage(db, i));
             }
             LastProductUpdate = DateTime.Now;
-            if (changed)
+            if (productsChanged)
                 ProductUpdate?.Invoke(this, EventArgs.Empty);
         }
 
@@ -222,7 +224,7 @@ namespace MiddlewareService
             product.Category = importProduct.Category;
             product.Barcodes = importProduct.Barcodes == null ? null : string.Join(";", importProduct.Barcodes);
             product.LastUpdated = DateTime.Now;
-            changed = true;
+            productsChanged = true;
         }
 
         public void AddOrUpdateProduct(SS.EFDBContext db, List<SS.Product> localProducts, ProductDTO importProduct)
@@ -244,7 +246,7 @@ namespace MiddlewareService
             product.Selection = importProduct.Selection;
             product.Price = importProduct.Price;
             product.LastUpdated = DateTime.Now;
-            changed = true;
+            productsChanged = true;
         }
 
         /// <summary>
@@ -268,7 +270,7 @@ namespace MiddlewareService
             if (image == null)
                 db.ProductImages.Add(image = new V.ProductImage { ProductId = importProduct.ProductId, ImageType = importProduct.ImageType });
             if (image.MD5Hash != importProduct.MD5Hash || image.Data == null)
-                changed = true;
+                productsChanged = true;
             image.ProductCode = importProduct.ProductCode;
             image.DataFileGuid = importProduct.DataFileGuid;
             image.MimeType = importProduct.MimeType;
@@ -290,7 +292,7 @@ namespace MiddlewareService
             if (file == null)
                 db.DataFiles.Add(file = new SS.DataFile { Id = id, Created = DateTime.Now });
             if (file.MD5Hash != importProduct.MD5Hash || file.Data == null)
-                changed = true;
+                productsChanged = true;
             file.Filename = fileName ?? importProduct.FileName;
             file.MimeType = importProduct.MimeType;
             file.MD5Hash = importProduct.MD5Hash;
@@ -314,7 +316,7 @@ namespace MiddlewareService
             var promos = Get<List<AdvertisementDTO>>("api/advertisements");
             if (promos == null)
                 return;
-            changed = false;
+            advertisementsChanged = false;
             if (runMode == RunMode.SECOND_SCREEN)
             {
                 using var db = new SS.EFDBContext();
@@ -328,7 +330,7 @@ namespace MiddlewareService
                 promos.ForEach(p => AddOrUpdateAdvertisement(db, p, local));
             }
             LastAdvertisementUpdate = DateTime.Now;
-            if (changed)
+            if (advertisementsChanged)
                 AdvertisementUpdate?.Invoke(this, EventArgs.Empty);
         }
 
@@ -363,16 +365,16 @@ namespace MiddlewareService
                 file.MD5Hash = importPromo.MD5Hash;
                 file.MimeType = importPromo.MimeType;
                 file.Filename = importPromo.Filename;
-                changed = true;
+                advertisementsChanged = true;
             }
             if (promo == null)
             {
                 promo = new V.Advertisement { Id = importPromo.Id };
                 localPromos.Add(promo);
                 db.Advertisements.Add(promo);
-                changed = true;
+                advertisementsChanged = true;
             }
-            changed |= promo.LastUpdated != importPromo.LastUpdated;
+            advertisementsChanged |= promo.LastUpdated != importPromo.LastUpdated;
             promo.Title = importPromo.Title;
             promo.Description = importPromo.Description;
             promo.StartDate = importPromo.StartDate;
@@ -404,16 +406,16 @@ namespace MiddlewareService
                 file.MD5Hash = importPromo.MD5Hash;
                 file.MimeType = importPromo.MimeType;
                 file.Filename = importPromo.Filename;
-                changed = true;
+                advertisementsChanged = true;
             }
             if (promo == null)
             {
                 promo = new SS.Advertisement { Id = importPromo.Id };
                 localPromos.Add(promo);
                 db.Advertisements.Add(promo);
-                changed = true;
+                advertisementsChanged = true;
             }
-            changed |= promo.LastUpdated != importPromo.LastUpdated;
+            advertisementsChanged |= promo.LastUpdated != importPromo.LastUpdated;
             promo.AdvertisementType = TypeOf(importPromo);
             promo.Title = importPromo.Title;
             promo.StartDate = importPromo.StartDate;
