@@ -118,6 +118,23 @@ namespace Tests
         }
 
         [AvaloniaFact]
+        public async Task ALocalVideoWithVengoOffMovesOnOnceNoPlayerRuns()
+        {
+            await Started();
+            var ads = new AdsViewModel(new SecondScreenConfiguration { ImageDisplayTime = 1 });
+            ads.Promotions = new System.Collections.Generic.List<PromotionData> {
+                new PromotionData { PromotionType = SS.AdvertisementTypes.Image, ID = "image", Data = Png },
+                new PromotionData { PromotionType = SS.AdvertisementTypes.Video, ID = "video", Data = Png } };
+            ads.LoadContent();
+            ads.DisplayLogo();
+            var logo = ads.AdvertisementImage;
+            await Until(() => ads.PlayVideoEnabled);
+            // No player runs, so the tick timer ends the video, not the 60 s fallback.
+            await Until(() => !ads.PlayVideoEnabled && ads.AdvertisementImage == logo, 10);
+            StopCycle(ads);
+        }
+
+        [AvaloniaFact]
         public async Task SalesFromUdpFlashThenListBesideTheAdsAndTheClearTimerDropsTheOldest()
         {
             var vm = await Started();

@@ -615,13 +615,17 @@ namespace SecondScreen.ViewModels
           Console.WriteLine($"Video timeout set to {time + 60000}");
 
           currentMediaTicks = 0;
-          totalMediaTicks = time;
+          // time is in milliseconds and the tick timer counts seconds.
+          totalMediaTicks = time / 1000.0;
 
           // videoStart makes START go out once per playback, and the once-a-second tick timer is
           // started only here.
           if (totalMediaTicks > 0 && videoStart == false)
           {
-            vengo.AdTracking(adId, creativeId, VengoLibrary.EVENT_START);
+            if (vengo != null)
+            {
+              vengo.AdTracking(adId, creativeId, VengoLibrary.EVENT_START);
+            }
             videoStart = true;
             tickTimer.Stop();
             tickTimer.Start();
@@ -677,24 +681,26 @@ namespace SecondScreen.ViewModels
       {
         playTimer.Stop();
         PlayTimeEnded();
+        // PlayTimeEnded has cleared the quartile flags; none is sent after COMPLETE.
+        return;
       }
 
       currentMediaTicks = currentMediaTicks + 1;
 
       // Each quartile flag ensures its event is sent at most once per playback.
-      if (currentMediaTicks > (totalMediaTicks * 0.25) && videoFirstQuartile == false)
+      if (vengo != null && currentMediaTicks > (totalMediaTicks * 0.25) && videoFirstQuartile == false)
       {
         vengo.AdTracking(adId, creativeId, VengoLibrary.EVENT_FIRST_QUARTILE);
         videoFirstQuartile = true;
       }
 
-      if (currentMediaTicks > (totalMediaTicks * 0.50) && videoMidpoint == false)
+      if (vengo != null && currentMediaTicks > (totalMediaTicks * 0.50) && videoMidpoint == false)
       {
         vengo.AdTracking(adId, creativeId, VengoLibrary.EVENT_MIDPOINT);
         videoMidpoint = true;
       }
 
-      if (currentMediaTicks > (totalMediaTicks * 0.75) && videoThirdQuartile == false)
+      if (vengo != null && currentMediaTicks > (totalMediaTicks * 0.75) && videoThirdQuartile == false)
       {
         vengo.AdTracking(adId, creativeId, VengoLibrary.EVENT_THIRD_QUARTILE);
         videoThirdQuartile = true;
