@@ -1,18 +1,15 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using SecondScreen.Configuration;
-using SecondScreen.Database;
 using UDPMessagesHub;
 using Xunit;
 
 namespace Tests
 {
-    [Collection("SecondScreenDb")]
     public class MessagesHubTests
     {
         static int FreeUdpPort()
@@ -52,28 +49,6 @@ namespace Tests
             hub.Start();
             Assert.Equal("second", SendAndWait(hub, "second"));
             hub.Stop();
-        }
-
-        [Fact]
-        public void SettingsAreSeededAndReadBack()
-        {
-            EFDBContext.DbPath = Path.Combine(Path.GetTempPath(), $"ss-{Guid.NewGuid()}.db");
-            using (var db = new EFDBContext())
-            {
-                db.RunInitializer();
-                db.RunInitializer();
-                Assert.Equal(typeof(SecondScreenConfiguration).GetProperties().Length, db.Settings.Count());
-            }
-            var config = new SecondScreenConfiguration().LoadFromDB();
-            Assert.Equal(5001, config.UDPPort);
-            using (var db = new EFDBContext())
-            {
-                db.Settings.Find("UDPPort").Value = "6010";
-                db.Settings.Find("VengoEnabled").Value = "True";
-                db.SaveChanges();
-            }
-            config = new SecondScreenConfiguration().LoadFromDB();
-            Assert.Equal((6010, true), (config.UDPPort, config.VengoEnabled));
         }
     }
 }

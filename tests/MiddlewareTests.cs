@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -20,43 +21,31 @@ using V = Venture2020.Database;
 namespace Tests
 {
     /// <summary>
-    /// A back office on loopback that the test controls: answers by path, records every request.
+    /// The back-office stand-in (stubs/BackOffice) on a free port with a temporary data folder:
+    /// answers are files placed there, requests are the lines it prints, posts are in posted/.
     /// </summary>
-    public sealed class FakeBackOffice : IDisposable
+    public sealed class BackOfficeStandIn : IDisposable
     {
-        readonly HttpListener listener = new HttpListener();
-        public ConcurrentDictionary<string, object> Answers = new ConcurrentDictionary<string, object>();
-        public ConcurrentQueue<(string Method, string PathAndQuery, string Body)> Requests = new ConcurrentQueue<(string, string, string)>();
+        readonly Process process;
+        readonly ConcurrentQueue<string> lines = new ConcurrentQueue<string>();
+        public string Data { get; } = Path.Combine(Path.GetTempPath(), "bo-" + Guid.NewGuid());
         public string Url { get; }
 
-        public FakeBackOffice()
+        public BackOfficeStandIn()
         {
-            Url = $"http://127.0.0.1:{FreePort()}/";
-            listener.Prefixes.Add(Url);
-            listener.Start();
-            Task.Run(() =>
-            {
-                while (listener.IsListening)
-                {
-                    HttpListenerContext context;
-                    try { context = listener.GetContext(); } catch { return; }
-                    var body = new StreamReader(context.Request.InputStream).ReadToEnd();
-                    Requests.Enqueue((context.Request.HttpMethod, context.Request.Url.PathAndQuery, body));
-                    var path = context.Request.Url.AbsolutePath.Trim('/');
-                    if (context.Request.HttpMethod == "POST")
-                        Answers.TryAdd(path, "{}");
-                    if (Answers.TryGetValue(path, out var answer))
-                    {
-                        var bytes = answer as byte[] ?? Encoding.UTF8.GetBytes(answer as string ?? JsonConvert.SerializeObject(answer));
-                        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                    }
-                    else
-                    {
-                        context.Response.StatusCode = 404;
-                    }
-                    context.Response.Close();
-                }
-            });
+            var port = FreePort();
+            Url = $"http://127.0.0.1:{port}/";
+            var root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
+            var configuration = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/')).Parent.Name;
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+            start.ArgumentList.Add(Path.Combine(root, "stubs/BackOffice/bin", configuration, "net10.0/BackOffice.dll"));
+            start.ArgumentList.Add(port.ToString());
+            start.ArgumentList.Add(Data);
+            process = Process.Start(start);
+            process.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Enqueue(e.Data); };
+            process.BeginOutputReadLine();
+            for (int i = 0; i < 400 && lines.IsEmpty; i++)
+                Thread.Sleep(50);
         }
 
         public static int FreePort()
@@ -68,16 +57,36 @@ namespace Tests
             return port;
         }
 
-        public IEnumerable<T> Posted<T>(string path) =>
-            Requests.Where(r => r.Method == "POST" && r.PathAndQuery == "/" + path).Select(r => JsonConvert.DeserializeObject<T>(r.Body));
+        /// <summary>
+        /// Serves the bytes, text or JSON of the object at the path.
+        /// </summary>
+        public void Answer(string path, object answer)
+        {
+            var file = Path.Combine(Data, path);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            System.IO.File.WriteAllBytes(file, answer as byte[] ?? Encoding.UTF8.GetBytes(answer as string ?? JsonConvert.SerializeObject(answer)));
+        }
 
-        public void Dispose() => listener.Close();
+        /// <summary>
+        /// "METHOD /path?query" of each request answered so far.
+        /// </summary>
+        public List<string> Requests => lines.Skip(1).Select(l => string.Join(" ", l.Split(' ').Take(2))).ToList();
+
+        public IEnumerable<T> Posted<T>(string path) =>
+            Directory.EnumerateFiles(Path.Combine(Data, "posted"), path.Replace('/', '_') + "-*.json").OrderBy(f => f).Select(f => JsonConvert.DeserializeObject<T>(System.IO.File.ReadAllText(f)));
+
+        public void Dispose()
+        {
+            process.Kill();
+            process.WaitForExit();
+            Directory.Delete(Data, true);
+        }
     }
 
     [Collection("SecondScreenDb")]
     public class MiddlewareTests : IDisposable
     {
-        readonly FakeBackOffice backOffice = new FakeBackOffice();
+        readonly BackOfficeStandIn backOffice = new BackOfficeStandIn();
         readonly DeviceService.DeviceService device = new DeviceService.DeviceService();
         readonly MiddlewareService.MiddlewareService middleware;
 
@@ -116,13 +125,14 @@ namespace Tests
         {
             int updates = 0;
             middleware.APIConnectionUpdated += (s, e) => updates++;
-            backOffice.Answers["api/location"] = "\"Springfield\"";
+            backOffice.Answer("api/location", "\"Springfield\"");
             middleware.Start();
-            WaitFor(() => backOffice.Requests.Any(r => r.PathAndQuery == "/api/heartbeat"));
-            WaitFor(() => backOffice.Requests.Any(r => r.PathAndQuery == "/api/products")
-                && backOffice.Requests.Any(r => r.PathAndQuery == "/api/advertisements")
-                && backOffice.Requests.Any(r => r.PathAndQuery.StartsWith("/api/weather")));
-            Assert.DoesNotContain(backOffice.Requests, r => r.PathAndQuery == "/api/sales" || r.PathAndQuery == "/api/badges");
+            WaitFor(() => backOffice.Requests.Contains("POST /api/heartbeat"));
+            var metadata = backOffice.Posted<MetadataDTO>("api/heartbeat").Single();
+            Assert.Equal((device.GetMacAddress(), device.GetTeamViewerId()), (metadata.macAddress, metadata.teamViewerId));
+            WaitFor(() => backOffice.Requests.Contains("GET /api/products") && backOffice.Requests.Contains("GET /api/advertisements")
+                && backOffice.Requests.Contains("GET /api/weather?location=Springfield"));
+            Assert.DoesNotContain(backOffice.Requests, r => r.EndsWith("/api/sales") || r.EndsWith("/api/badges"));
             Assert.NotNull(middleware.APIConnectionState);
             Assert.True(updates >= 1);
             middleware.Stop();
@@ -135,28 +145,17 @@ namespace Tests
         [Fact]
         public void UnreachableBackOfficeLeavesOnlineFalseAndThrowsNothing()
         {
-            var offline = new MiddlewareService.MiddlewareService(device, new SecondScreenConfiguration { BackOfficeUrl = $"http://127.0.0.1:{FakeBackOffice.FreePort()}/" });
+            var offline = new MiddlewareService.MiddlewareService(device, new SecondScreenConfiguration { BackOfficeUrl = $"http://127.0.0.1:{BackOfficeStandIn.FreePort()}/" });
             offline.UpdateProducts();
             offline.UpdateAdvertisements();
             Assert.False(offline.Online);
-            backOffice.Answers["api/products"] = new ProductDTO[0];
-            backOffice.Answers["api/productimages"] = new ProductImageDTO[0];
+            backOffice.Answer("api/products", new ProductDTO[0]);
+            backOffice.Answer("api/productimages", new ProductImageDTO[0]);
             middleware.UpdateProducts();
             Assert.True(middleware.Online);
             middleware.UpdatePlanograms();
             Assert.False(middleware.Online);
             Assert.Equal(HttpStatusCode.NotFound, middleware.APIConnectionState.StatusCode);
-        }
-
-        [Fact]
-        public void HeartbeatPostsTheDeviceDetails()
-        {
-            middleware.RunHeartbeat(TimeSpan.FromMinutes(10));
-            WaitFor(() => backOffice.Posted<MetadataDTO>("api/heartbeat").Any());
-            var metadata = backOffice.Posted<MetadataDTO>("api/heartbeat").First();
-            Assert.Equal(device.GetMacAddress(), metadata.macAddress);
-            Assert.Equal(device.GetTeamViewerId(), metadata.teamViewerId);
-            Assert.Equal(device.GetRuntimeVersion(), metadata.version2);
         }
 
         [Fact]
@@ -168,10 +167,10 @@ namespace Tests
                 db.SaveChanges();
             }
             var image = File("png bytes");
-            backOffice.Answers["api/products"] = new[] { new ProductDTO { Id = 1, Code = "COLA", Name = "Cola", Price = 1.75m }, new ProductDTO { Id = 2, Code = "WATER", Name = "Water", Price = 1m } };
-            backOffice.Answers["api/productimages"] = new[] {
+            backOffice.Answer("api/products", new[] { new ProductDTO { Id = 1, Code = "COLA", Name = "Cola", Price = 1.75m }, new ProductDTO { Id = 2, Code = "WATER", Name = "Water", Price = 1m } });
+            backOffice.Answer("api/productimages", new[] {
                 new ProductImageDTO { ProductId = 2, DataFileGuid = "img-2", ImageType = "main", Data = image.Data, MD5Hash = image.Md5 },
-                new ProductImageDTO { ProductId = 1, DataFileGuid = "img-1", ImageType = "main", Data = image.Data, MD5Hash = "0000" } };
+                new ProductImageDTO { ProductId = 1, DataFileGuid = "img-1", ImageType = "main", Data = image.Data, MD5Hash = "0000" } });
             int updates = 0;
             middleware.ProductUpdate += (s, e) => updates++;
             middleware.UpdateProducts();
@@ -189,9 +188,8 @@ namespace Tests
                 middleware.AddOrUpdateProductImage(vdb, new ProductImageDTO { ProductId = 1, ImageType = "main", Data = image.Data, MD5Hash = image.Md5 }, fileName);
             Assert.Equal(image.Data, System.IO.File.ReadAllBytes(fileName));
 
-            var csv = Path.Combine(Path.GetDirectoryName(V.EFDBContext.DbPath), "products.csv");
-            System.IO.File.WriteAllText(csv, "Id,Code,Name,Selection,Price\n1,COLA,Cola,3,2.00\n3,TEA,Tea,4,1.25\n");
-            middleware.OfflineProductFile = csv;
+            // The offline file is products.csv beside the program.
+            System.IO.File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "products.csv"), "Id,Code,Name,Selection,Price\n1,COLA,Cola,3,2.00\n3,TEA,Tea,4,1.25\n");
             middleware.OfflineProductUpdate();
             Assert.Equal(2, updates);
             using (var db = new SS.EFDBContext())
@@ -205,18 +203,19 @@ namespace Tests
             var bad = File("other bytes");
             var goodGuid = Guid.NewGuid();
             var badGuid = Guid.NewGuid();
-            backOffice.Answers["api/advertisements"] = new[] {
+            backOffice.Answer("api/advertisements", new[] {
                 new AdvertisementDTO { Id = 1, Title = "Image", MimeType = "image/png", DataFileGuid = goodGuid, MD5Hash = good.Md5 },
-                new AdvertisementDTO { Id = 2, Title = "Video", MimeType = "video/mp4", DataFileGuid = badGuid, MD5Hash = good.Md5 } };
-            backOffice.Answers[$"api/datafiles/{goodGuid}"] = new DataFileDTO { DataFileGuid = goodGuid, Data = good.Data, MD5Hash = good.Md5 };
-            backOffice.Answers[$"api/datafiles/{badGuid}"] = new DataFileDTO { DataFileGuid = badGuid, Data = bad.Data, MD5Hash = good.Md5 };
+                new AdvertisementDTO { Id = 2, Title = "Video", MimeType = "video/mp4", DataFileGuid = badGuid, MD5Hash = good.Md5 } });
+            backOffice.Answer($"api/datafiles/{goodGuid}", new DataFileDTO { DataFileGuid = goodGuid, Data = good.Data, MD5Hash = good.Md5 });
+            backOffice.Answer($"api/datafiles/{badGuid}", new DataFileDTO { DataFileGuid = badGuid, Data = bad.Data, MD5Hash = good.Md5 });
             int updates = 0;
             middleware.AdvertisementUpdate += (s, e) => updates++;
             middleware.UpdateAdvertisements();
             middleware.UpdateAdvertisements();
             Assert.Equal(1, updates);
             Assert.NotEqual(default, middleware.LastAdvertisementUpdate);
-            Assert.Single(backOffice.Requests, r => r.PathAndQuery == $"/api/datafiles/{goodGuid}");
+            WaitFor(() => backOffice.Requests.Count(r => r == "GET /api/advertisements") == 2);
+            Assert.Single(backOffice.Requests, r => r == $"GET /api/datafiles/{goodGuid}");
             using var db = new SS.EFDBContext();
             var ad = Assert.Single(db.Advertisements);
             Assert.Equal((SS.AdvertisementTypes.Image, goodGuid.ToString()), (ad.AdvertisementType, ad.DataFileGuid));
@@ -231,7 +230,7 @@ namespace Tests
                 db.PlanogramSlots.AddRange(new V.PlanogramSlot { SlotNum = 1, Par = 5 }, new V.PlanogramSlot { SlotNum = 9, Par = 5 });
                 db.SaveChanges();
             }
-            backOffice.Answers["api/planogram"] = new PlanogramDTO { Slots = new List<PlanogramSlotDTO> { new PlanogramSlotDTO { SlotNum = 1, ProductCode = "COLA", Par = 8 }, new PlanogramSlotDTO { SlotNum = 2, ProductCode = "TEA", Par = 4 } } };
+            backOffice.Answer("api/planogram", new PlanogramDTO { Slots = new List<PlanogramSlotDTO> { new PlanogramSlotDTO { SlotNum = 1, ProductCode = "COLA", Par = 8 }, new PlanogramSlotDTO { SlotNum = 2, ProductCode = "TEA", Par = 4 } } });
             middleware.UpdatePlanograms();
             using (var db = new V.EFDBContext())
                 Assert.Equal(new[] { (1, "COLA", 8), (2, "TEA", 4) }, db.PlanogramSlots.OrderBy(s => s.SlotNum).AsEnumerable().Select(s => (s.SlotNum, s.ProductCode, s.Par)));
@@ -270,14 +269,14 @@ namespace Tests
         [Fact]
         public void WeatherAndLocationAndBadgesComeFromTheBackOffice()
         {
-            backOffice.Answers["api/location"] = "\"Spring field\"";
-            backOffice.Answers["api/weather"] = new WeatherDTO { Icon = "sunny", Temperature = 72 };
-            backOffice.Answers["api/badges"] = new[] { new BadgeDTO { BadgeNum = "B1", VendLimit = 3 } };
+            backOffice.Answer("api/location", "\"Spring field\"");
+            backOffice.Answer("api/weather", new WeatherDTO { Icon = "sunny", Temperature = 72 });
+            backOffice.Answer("api/badges", new[] { new BadgeDTO { BadgeNum = "B1", VendLimit = 3 } });
             middleware.RunUpdateWeather(TimeSpan.FromMinutes(10));
             middleware.RunUpdateBadges(TimeSpan.FromMinutes(10));
             WaitFor(() => middleware.Weather != null);
             Assert.Equal(("Spring field", 72), (middleware.Location, middleware.Weather.Temperature));
-            Assert.Contains(backOffice.Requests, r => r.PathAndQuery == "/api/weather?location=Spring%20field");
+            WaitFor(() => backOffice.Requests.Contains("GET /api/weather?location=Spring%20field"));
             WaitFor(() => { using var db = new V.EFDBContext(); return db.Badges.Find("B1")?.VendLimit == 3; });
         }
     }

@@ -61,6 +61,27 @@ namespace Tests
             db.RunInitializer();
         }
 
+        [Fact]
+        public void SettingsAreSeededAndReadBack()
+        {
+            SS.EFDBContext.DbPath = Path.Combine(Path.GetTempPath(), $"ss-{Guid.NewGuid()}.db");
+            using (var db = new SS.EFDBContext())
+            {
+                db.RunInitializer();
+                db.RunInitializer();
+                Assert.Equal(typeof(SecondScreenConfiguration).GetProperties().Length, db.Settings.Count());
+            }
+            var config = new SecondScreenConfiguration().LoadFromDB();
+            Assert.Equal(5001, config.UDPPort);
+            using (var db = new SS.EFDBContext())
+            {
+                db.Settings.Find("UDPPort").Value = "6010";
+                db.Settings.Find("VengoEnabled").Value = "True";
+                db.SaveChanges();
+            }
+            config = new SecondScreenConfiguration().LoadFromDB();
+            Assert.Equal((6010, true), (config.UDPPort, config.VengoEnabled));
+        }
         [AvaloniaFact]
         public async Task StartBuildsTheServicesAndShowsTheLogoFullScreen()
         {
@@ -180,16 +201,16 @@ namespace Tests
         {
             await Started();
             NewDatabase();
-            using var backOffice = new FakeBackOffice();
-            backOffice.Answers["vast"] = $"<VAST version=\"3.0\"><Ad id=\"ad-7\"><InLine><Creatives><Creative id=\"cr-1\"><Linear><MediaFiles>"
-                + $"<MediaFile id=\"media-7\" type=\"image/jpeg\">{backOffice.Url}media/7</MediaFile></MediaFiles></Linear></Creative></Creatives></InLine></Ad></VAST>";
-            backOffice.Answers["media/7"] = Png;
+            using var backOffice = new BackOfficeStandIn();
+            backOffice.Answer("vast", $"<VAST version=\"3.0\"><Ad id=\"ad-7\"><InLine><Creatives><Creative id=\"cr-1\"><Linear><MediaFiles>"
+                + $"<MediaFile id=\"media-7\" type=\"image/jpeg\">{backOffice.Url}media/7</MediaFile></MediaFiles></Linear></Creative></Creatives></InLine></Ad></VAST>");
+            backOffice.Answer("media/7", Png);
             var ads = new AdsViewModel(new SecondScreenConfiguration { ImageDisplayTime = 1, VengoEnabled = true, VengoRatio = 10, VengoURI = backOffice.Url + "vast" });
             ads.LoadContent();
             ads.DisplayLogo();
             var logo = ads.AdvertisementImage;
             await Until(() => ads.AdvertisementImage is Bitmap shown && shown != logo && shown.PixelSize.Width == 2);
-            Assert.Contains(backOffice.Requests, r => r.PathAndQuery.StartsWith("/vast?org="));
+            await Until(() => backOffice.Requests.Any(r => r.StartsWith("GET /vast?org=")));
             using (var db = new SS.EFDBContext())
                 Assert.Equal(Png, db.DataFiles.Find("media-7").Data);
             StopCycle(ads);

@@ -12,7 +12,6 @@ using CsvHelper.Configuration;
 using DeviceService;
 using Microsoft.EntityFrameworkCore;
 using MiddlewareService.Extensions;
-using MiddlewareService.Model;
 using Newtonsoft.Json;
 using NLog;
 using SecondScreen.Configuration;
@@ -22,11 +21,12 @@ using V = Venture2020.Database;
 namespace MiddlewareService
 {
     /// <summary>
-    /// Syncs with the back office over HTTP. In SECOND_SCREEN mode products and advertisements land
-    /// in the second screen's database; the Venture-side calls use the vending application's one.
+    /// Syncs with the back office over HTTP. Products and advertisements land in the second
+    /// screen's database; the Venture-side calls use the vending application's one.
     /// </summary>
     public class MiddlewareService : iMiddlewareService
     {
+        // This is a class-wide instance of the NLog
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
 
         public event EventHandler ProductUpdate;
@@ -47,42 +47,45 @@ namespace MiddlewareService
         public WeatherDTO Weather { get; private set; }
 
         /// <summary>
-        /// The CSV file OfflineProductUpdate reads, with a header row of ProductDTO's names.
+        /// The CSV file OfflineProductUpdate reads, beside the program, with a header row of
+        /// ProductDTO's names.
         /// </summary>
-        public string OfflineProductFile { get; set; } = Path.Combine(AppContext.BaseDirectory, "products.csv");
+        private readonly string offlineProductFile = Path.Combine(AppContext.BaseDirectory, "products.csv");
 
         private readonly iDeviceService deviceService;
-        private readonly RunMode runMode;
         private readonly HttpClient http;
         private CancellationTokenSource cts;
         // Products and advertisements sync on separate threads, so each has its own flag.
         private bool productsChanged;
         private bool advertisementsChanged;
 
+        /// <summary>
+        /// The second screen's middleware: the back office is at its BackOfficeUrl setting.
+        /// </summary>
         public MiddlewareService(iDeviceService deviceService, SecondScreenConfiguration configuration)
         {
             this.deviceService = deviceService;
-            runMode = RunMode.SECOND_SCREEN;
             http = new HttpClient { BaseAddress = new Uri(configuration.BackOfficeUrl), Timeout = TimeSpan.FromSeconds(30) };
-            http.DefaultRequestHeaders.Add("X-Api-Key", configuration.BackOfficeApiKey ?? string.Empty);
         }
 
+        /// <summary>
+        /// Starts the second screen's periodic tasks: heartbeat, products, advertisements and weather.
+        /// </summary>
         public void Start()
         {
             RunHeartbeat(TimeSpan.FromMinutes(5));
             RunUpdateProducts(TimeSpan.FromMinutes(15));
             RunUpdateAdvertisements(TimeSpan.FromMinutes(15));
             RunUpdateWeather(TimeSpan.FromMinutes(30));
-            if (runMode == RunMode.VENTURE)
-            {
-                RunSales(TimeSpan.FromMinutes(1));
-                RunPostCollections(TimeSpan.FromMinutes(15));
-                RunPostMessages(TimeSpan.FromMinutes(1));
-                RunUpdateBadges(TimeSpan.FromMinutes(30));
-            }
         }
 
-        public void Stop() => cts?.Cancel();
+        /// <summary>
+        /// Ends every periodic task.
+        /// </summary>
+        public void Stop()
+        {
+            cts?.Cancel();
+        }
 
         /// <summary>
         /// Runs the work now and then every interval until Stop.
@@ -90,15 +93,25 @@ namespace MiddlewareService
         private void Repeat(TimeSpan interval, string name, Action work)
         {
             if (cts == null || cts.IsCancellationRequested)
+            {
                 cts = new CancellationTokenSource();
+            }
+
             var token = cts.Token;
+
             // Each task waits on its own thread, so the waits take no thread-pool threads.
             Task.Factory.StartNew(() =>
             {
                 do
                 {
-                    try { work(); }
-                    catch (Exception ex) { logger.Error(ex, $"{name} failed"); }
+                    try
+                    {
+                        work();
+                    }
+                    catch (Exception ex)
+                    {
+                        logger.Error(ex, $"An unhandled exception has occurred while attempting to run the {name} task");
+                    }
                 }
                 while (!token.WaitHandle.WaitOne(interval));
             }, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
@@ -106,70 +119,133 @@ namespace MiddlewareService
 
         #region HTTP
 
+        /// <summary>
+        /// Sends the request and returns the answer's body, or null when the back office cannot be
+        /// reached or does not answer with success. Online and APIConnectionState follow the answer.
+        /// </summary>
         private string Send(HttpMethod method, string path, object body = null)
         {
             var wasOnline = Online;
             string answer = null;
+
             try
             {
-                using var request = new HttpRequestMessage(method, path);
-                if (body != null)
-                    request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
-                APIConnectionState = http.SendAsync(request).GetAwaiter().GetResult();
-                Online = APIConnectionState.IsSuccessStatusCode;
-                if (Online)
-                    answer = APIConnectionState.Content.ReadAsStringAsync().GetAwaiter().GetResult();
-                else
-                    logger.Warn($"{method} {path} answered {(int)APIConnectionState.StatusCode}");
+                using (var request = new HttpRequestMessage(method, path))
+                {
+                    if (body != null)
+                    {
+                        request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+                    }
+
+                    APIConnectionState = http.SendAsync(request).GetAwaiter().GetResult();
+                    Online = APIConnectionState.IsSuccessStatusCode;
+
+                    if (Online)
+                    {
+                        answer = APIConnectionState.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+                    }
+                    else
+                    {
+                        logger.Warn($"The back office answered {(int)APIConnectionState.StatusCode} to {method} {path}");
+                    }
+                }
             }
             catch (Exception ex)
             {
                 Online = false;
-                logger.Error(ex, $"{method} {path} failed");
+                logger.Error(ex, $"An unhandled exception has occurred while attempting to {method} {path}");
             }
+
             if (wasOnline != Online)
+            {
                 APIConnectionUpdated?.Invoke(this, EventArgs.Empty);
+            }
+
             return answer;
         }
 
+        /// <summary>
+        /// The answer to a GET, or the type's default when there is none.
+        /// </summary>
         private T Get<T>(string path)
         {
             var answer = Send(HttpMethod.Get, path);
-            return answer == null ? default : JsonConvert.DeserializeObject<T>(answer);
+
+            if (answer == null)
+            {
+                return default;
+            }
+
+            return JsonConvert.DeserializeObject<T>(answer);
         }
 
-        private bool Post(string path, object body) => Send(HttpMethod.Post, path, body) != null;
+        /// <summary>
+        /// True when the back office took the posted body.
+        /// </summary>
+        private bool Post(string path, object body)
+        {
+            return Send(HttpMethod.Post, path, body) != null;
+        }
 
         #endregion
 
-        public void RunHeartbeat(TimeSpan interval) => Repeat(interval, "Heartbeat", () => Post("api/heartbeat", new MetadataDTO
+        /// <summary>
+        /// Posts the device's details every interval.
+        /// </summary>
+        public void RunHeartbeat(TimeSpan interval)
         {
-            teamViewerId = deviceService.GetTeamViewerId(),
-            version = typeof(MiddlewareService).Assembly.GetName().Version?.ToString(),
-            version2 = deviceService.GetRuntimeVersion(),
-            macAddress = deviceService.GetMacAddress()
-        }));
+            Repeat(interval, "Heartbeat", () =>
+            {
+                Post("api/heartbeat", new MetadataDTO
+                {
+                    teamViewerId = deviceService.GetTeamViewerId(),
+                    version = typeof(MiddlewareService).Assembly.GetName().Version?.ToString(),
+                    version2 = deviceService.GetRuntimeVersion(),
+                    macAddress = deviceService.GetMacAddress()
+                });
+            });
+        }
 
         #region Products
 
-        public void RunUpdateProducts(TimeSpan interval) => Repeat(interval, "Products", UpdateProducts);
+        public void RunUpdateProducts(TimeSpan interval)
+        {
+            Repeat(interval, "Products", UpdateProducts);
+        }
 
+        /// <summary>
+        /// Stores the back office's products and product images.
+        /// </summary>
         public void UpdateProducts()
         {
             var products = Get<List<ProductDTO>>("api/products");
+
             if (products == null)
+            {
                 return;
+            }
+
             StoreProducts(products, Get<List<ProductImageDTO>>("api/productimages") ?? new List<ProductImageDTO>());
         }
 
+        /// <summary>
+        /// Stores the products of the offline CSV file.
+        /// </summary>
         public void OfflineProductUpdate()
         {
-            using var reader = new StreamReader(OfflineProductFile);
-            using var csv = new CsvReader(reader, new CsvConfiguration(CultureInfo.InvariantCulture) { HeaderValidated = null, MissingFieldFound = null });
-            csv.Context.RegisterClassMap<ProductCsvMap>();
-            StoreProducts(csv.GetRecords<ProductDTO>().ToList(), new List<ProductImageDTO>());
+            using (var reader = new StreamReader(offlineProductFile))
+            {
+                using (var csv = new CsvReader(reader, new CsvConfiguration(CultureInfo.InvariantCulture) { HeaderValidated = null, MissingFieldFound = null }))
+                {
+                    csv.Context.RegisterClassMap<ProductCsvMap>();
+                    StoreProducts(csv.GetRecords<ProductDTO>().ToList(), new List<ProductImageDTO>());
+                }
+            }
         }
 
+        /// <summary>
+        /// ProductDTO's columns, without the barcode list, which a CSV cell cannot hold.
+        /// </summary>
         private sealed class ProductCsvMap : ClassMap<ProductDTO>
         {
             public ProductCsvMap()
@@ -179,33 +255,34 @@ namespace MiddlewareService
             }
         }
 
+        /// <summary>
+        /// Adds or updates the products and their images in the second screen's database, and
+        /// raises ProductUpdate when anything changed.
+        /// </summary>
         private void StoreProducts(List<ProductDTO> products, List<ProductImageDTO> images)
         {
             productsChanged = false;
-            if (runMode == RunMode.SECOND_SCREEN)
+
+            using (var db = new SS.EFDBContext())
             {
-                using var db = new SS.EFDBContext();
                 var local = db.Products.ToList();
                 products.ForEach(p => AddOrUpdateProduct(db, local, p));
                 db.SaveChanges();
                 images.ForEach(i => AddOrUpdateProductImage(db, i));
             }
-            else
-            {
-                using var db = new V.EFDBContext();
-                var local = db.Products.ToList();
-                products.ForEach(p => AddOrUpdateProduct(db, local, p));
-                db.SaveChanges();
-                images.ForEach(i => AddOrUpdateProductImage(db, i));
-            }
+
             LastProductUpdate = DateTime.Now;
+
             if (productsChanged)
+            {
                 ProductUpdate?.Invoke(this, EventArgs.Empty);
+            }
         }
 
         public void AddOrUpdateProduct(V.EFDBContext db, List<V.Product> localProducts, ProductDTO importProduct)
         {
             var product = localProducts.FirstOrDefault(p => p.Id == importProduct.Id || (importProduct.Code != null && p.Code == importProduct.Code));
+
             if (product == null)
             {
                 product = new V.Product { Id = importProduct.Id };
@@ -217,6 +294,7 @@ namespace MiddlewareService
             {
                 return;
             }
+
             product.Code = importProduct.Code;
             product.Name = importProduct.Name;
             product.Selection = importProduct.Selection;
@@ -230,6 +308,7 @@ namespace MiddlewareService
         public void AddOrUpdateProduct(SS.EFDBContext db, List<SS.Product> localProducts, ProductDTO importProduct)
         {
             var product = localProducts.FirstOrDefault(p => p.Id == importProduct.Id || (importProduct.Code != null && p.Code == importProduct.Code));
+
             if (product == null)
             {
                 product = new SS.Product { Id = importProduct.Id };
@@ -241,6 +320,7 @@ namespace MiddlewareService
             {
                 return;
             }
+
             product.Code = importProduct.Code;
             product.Name = importProduct.Name;
             product.Selection = importProduct.Selection;
@@ -259,18 +339,30 @@ namespace MiddlewareService
                 logger.Warn($"A data file does not match its MD5 hash {md5Hash} and is not stored");
                 return false;
             }
+
             return true;
         }
 
         public void AddOrUpdateProductImage(V.EFDBContext db, ProductImageDTO importProduct, string? fileName = null)
         {
             if (!Matches(importProduct.Data, importProduct.MD5Hash))
+            {
                 return;
+            }
+
             var image = db.ProductImages.FirstOrDefault(i => i.ProductId == importProduct.ProductId && i.ImageType == importProduct.ImageType);
+
             if (image == null)
-                db.ProductImages.Add(image = new V.ProductImage { ProductId = importProduct.ProductId, ImageType = importProduct.ImageType });
+            {
+                image = new V.ProductImage { ProductId = importProduct.ProductId, ImageType = importProduct.ImageType };
+                db.ProductImages.Add(image);
+            }
+
             if (image.MD5Hash != importProduct.MD5Hash || image.Data == null)
+            {
                 productsChanged = true;
+            }
+
             image.ProductCode = importProduct.ProductCode;
             image.DataFileGuid = importProduct.DataFileGuid;
             image.MimeType = importProduct.MimeType;
@@ -279,59 +371,88 @@ namespace MiddlewareService
             image.Data = importProduct.Data;
             image.LastUpdated = importProduct.LastUpdated;
             db.SaveChanges();
+
             if (fileName != null)
+            {
                 File.WriteAllBytes(fileName, importProduct.Data);
+            }
         }
 
         public void AddOrUpdateProductImage(SS.EFDBContext db, ProductImageDTO importProduct, string? fileName = null)
         {
             if (!Matches(importProduct.Data, importProduct.MD5Hash))
+            {
                 return;
+            }
+
             var id = importProduct.DataFileGuid ?? $"product-{importProduct.ProductId}-{importProduct.ImageType}";
             var file = db.DataFiles.Find(id);
+
             if (file == null)
-                db.DataFiles.Add(file = new SS.DataFile { Id = id, Created = DateTime.Now });
+            {
+                file = new SS.DataFile { Id = id, Created = DateTime.Now };
+                db.DataFiles.Add(file);
+            }
+
             if (file.MD5Hash != importProduct.MD5Hash || file.Data == null)
+            {
                 productsChanged = true;
-            file.Filename = fileName ?? importProduct.FileName;
-            file.MimeType = importProduct.MimeType;
+            }
+
             file.MD5Hash = importProduct.MD5Hash;
             file.Data = importProduct.Data;
+
             var product = db.Products.Find(importProduct.ProductId);
+
             if (product != null)
+            {
                 product.ImageGuid = id;
+            }
+
             db.SaveChanges();
+
             if (fileName != null)
+            {
                 File.WriteAllBytes(fileName, importProduct.Data);
+            }
         }
 
         #endregion
 
         #region Advertisements
 
-        public void RunUpdateAdvertisements(TimeSpan interval) => Repeat(interval, "Advertisements", UpdateAdvertisements);
+        public void RunUpdateAdvertisements(TimeSpan interval)
+        {
+            Repeat(interval, "Advertisements", UpdateAdvertisements);
+        }
 
+        /// <summary>
+        /// Stores the back office's advertisements and their data files in the second screen's
+        /// database, and raises AdvertisementUpdate when anything changed.
+        /// </summary>
         public void UpdateAdvertisements()
         {
             var promos = Get<List<AdvertisementDTO>>("api/advertisements");
+
             if (promos == null)
+            {
                 return;
+            }
+
             advertisementsChanged = false;
-            if (runMode == RunMode.SECOND_SCREEN)
+
+            using (var db = new SS.EFDBContext())
             {
-                using var db = new SS.EFDBContext();
                 var local = db.Advertisements.ToList();
                 promos.ForEach(p => AddOrUpdateAdvertisement(db, p, local));
             }
-            else
-            {
-                using var db = new V.EFDBContext();
-                var local = db.Advertisements.ToList();
-                promos.ForEach(p => AddOrUpdateAdvertisement(db, p, local));
-            }
+
             LastAdvertisementUpdate = DateTime.Now;
+
             if (advertisementsChanged)
+            {
                 AdvertisementUpdate?.Invoke(this, EventArgs.Empty);
+            }
         }
 
         /// <summary>
@@ -341,32 +462,61 @@ namespace MiddlewareService
         private DataFileDTO FetchDataFile(AdvertisementDTO importPromo)
         {
             var file = Get<DataFileDTO>($"api/datafiles/{importPromo.DataFileGuid}");
-            return file != null && Matches(file.Data, importPromo.MD5Hash) ? file : null;
+
+            if (file == null || !Matches(file.Data, importPromo.MD5Hash))
+            {
+                return null;
+            }
+
+            return file;
         }
 
-        private static SS.AdvertisementTypes TypeOf(AdvertisementDTO promo) =>
-            string.Equals(promo.PlacementTypeName, "QRCode", StringComparison.OrdinalIgnoreCase) ? SS.AdvertisementTypes.QRCode
-            : promo.MimeType != null && promo.MimeType.StartsWith("video", StringComparison.OrdinalIgnoreCase) ? SS.AdvertisementTypes.Video
-            : SS.AdvertisementTypes.Image;
+        /// <summary>
+        /// QR codes by their placement type, videos by their MIME type, images otherwise.
+        /// </summary>
+        private static SS.AdvertisementTypes TypeOf(AdvertisementDTO promo)
+        {
+            if (string.Equals(promo.PlacementTypeName, "QRCode", StringComparison.OrdinalIgnoreCase))
+            {
+                return SS.AdvertisementTypes.QRCode;
+            }
+
+            if (promo.MimeType != null && promo.MimeType.StartsWith("video", StringComparison.OrdinalIgnoreCase))
+            {
+                return SS.AdvertisementTypes.Video;
+            }
+
+            return SS.AdvertisementTypes.Image;
+        }
 
         public void AddOrUpdateAdvertisement(V.EFDBContext db, AdvertisementDTO importPromo, List<V.Advertisement> localPromos, string? fileName = null)
         {
             var guid = importPromo.DataFileGuid.ToString();
             var promo = localPromos.FirstOrDefault(p => p.Id == importPromo.Id);
             var file = db.DataFiles.Find(guid);
+
             if (file == null || file.MD5Hash != importPromo.MD5Hash)
             {
                 var fetched = FetchDataFile(importPromo);
+
                 if (fetched == null)
+                {
                     return;
+                }
+
                 if (file == null)
-                    db.DataFiles.Add(file = new V.DataFile { Id = guid, Created = DateTime.Now });
+                {
+                    file = new V.DataFile { Id = guid, Created = DateTime.Now };
+                    db.DataFiles.Add(file);
+                }
+
                 file.Data = fetched.Data;
                 file.MD5Hash = importPromo.MD5Hash;
                 file.MimeType = importPromo.MimeType;
                 file.Filename = importPromo.Filename;
                 advertisementsChanged = true;
             }
+
             if (promo == null)
             {
                 promo = new V.Advertisement { Id = importPromo.Id };
@@ -374,6 +524,7 @@ namespace MiddlewareService
                 db.Advertisements.Add(promo);
                 advertisementsChanged = true;
             }
+
             advertisementsChanged |= promo.LastUpdated != importPromo.LastUpdated;
             promo.Title = importPromo.Title;
             promo.Description = importPromo.Description;
@@ -386,8 +537,11 @@ namespace MiddlewareService
             promo.Filename = importPromo.Filename;
             promo.LastUpdated = importPromo.LastUpdated;
             db.SaveChanges();
+
             if (fileName != null)
+            {
                 File.WriteAllBytes(fileName, file.Data);
+            }
         }
 
         public void AddOrUpdateAdvertisement(SS.EFDBContext db, AdvertisementDTO importPromo, List<SS.Advertisement> localPromos, string? fileName = null)
@@ -395,19 +549,27 @@ namespace MiddlewareService
             var guid = importPromo.DataFileGuid.ToString();
             var promo = localPromos.FirstOrDefault(p => p.Id == importPromo.Id);
             var file = db.DataFiles.Find(guid);
+
             if (file == null || file.MD5Hash != importPromo.MD5Hash)
             {
                 var fetched = FetchDataFile(importPromo);
+
                 if (fetched == null)
+                {
                     return;
+                }
+
                 if (file == null)
-                    db.DataFiles.Add(file = new SS.DataFile { Id = guid, Created = DateTime.Now, LastAccessed = DateTime.Now });
+                {
+                    file = new SS.DataFile { Id = guid, Created = DateTime.Now, LastAccessed = DateTime.Now };
+                    db.DataFiles.Add(file);
+                }
+
                 file.Data = fetched.Data;
                 file.MD5Hash = importPromo.MD5Hash;
-                file.MimeType = importPromo.MimeType;
-                file.Filename = importPromo.Filename;
                 advertisementsChanged = true;
             }
+
             if (promo == null)
             {
                 promo = new SS.Advertisement { Id = importPromo.Id };
@@ -415,139 +577,218 @@ namespace MiddlewareService
                 db.Advertisements.Add(promo);
                 advertisementsChanged = true;
             }
+
             advertisementsChanged |= promo.LastUpdated != importPromo.LastUpdated;
             promo.AdvertisementType = TypeOf(importPromo);
-            promo.Title = importPromo.Title;
-            promo.StartDate = importPromo.StartDate;
-            promo.EndDate = importPromo.EndDate;
             promo.DataFileGuid = guid;
-            promo.MD5Hash = importPromo.MD5Hash;
             promo.LastUpdated = importPromo.LastUpdated;
             db.SaveChanges();
+
             if (fileName != null)
+            {
                 File.WriteAllBytes(fileName, file.Data);
+            }
         }
 
         #endregion
 
         #region Planograms
 
+        /// <summary>
+        /// Makes the vending application's planogram slots those of the back office's planogram.
+        /// </summary>
         public void UpdatePlanograms()
         {
             var planogram = Get<PlanogramDTO>("api/planogram");
+
             if (planogram?.Slots == null)
+            {
                 return;
-            using var db = new V.EFDBContext();
-            var current = db.PlanogramSlots.ToList();
-            planogram.Slots.ForEach(s => AddOrUpdatePlanogramSlot(db, s, current));
-            foreach (var slot in current.Where(c => !planogram.Slots.Any(s => s.SlotNum == c.SlotNum)).ToList())
-                RemovePlanogramSlot(db, slot);
-            db.SaveChanges();
+            }
+
+            using (var db = new V.EFDBContext())
+            {
+                var current = db.PlanogramSlots.ToList();
+                planogram.Slots.ForEach(s => AddOrUpdatePlanogramSlot(db, s, current));
+
+                foreach (var slot in current.Where(c => !planogram.Slots.Any(s => s.SlotNum == c.SlotNum)).ToList())
+                {
+                    RemovePlanogramSlot(db, slot);
+                }
+
+                db.SaveChanges();
+            }
         }
 
         public void AddOrUpdatePlanogramSlot(V.EFDBContext db, PlanogramSlotDTO importPlanogramSlot, List<V.PlanogramSlot> currentPOG)
         {
             var slot = currentPOG.FirstOrDefault(s => s.SlotNum == importPlanogramSlot.SlotNum);
+
             if (slot == null)
             {
                 slot = new V.PlanogramSlot { SlotNum = importPlanogramSlot.SlotNum };
                 currentPOG.Add(slot);
                 db.PlanogramSlots.Add(slot);
             }
+
             slot.ProductId = importPlanogramSlot.ProductId;
             slot.ProductCode = importPlanogramSlot.ProductCode;
             slot.Par = importPlanogramSlot.Par;
         }
 
-        public void RemovePlanogramSlot(V.EFDBContext db, V.PlanogramSlot item) => db.PlanogramSlots.Remove(item);
+        public void RemovePlanogramSlot(V.EFDBContext db, V.PlanogramSlot item)
+        {
+            db.PlanogramSlots.Remove(item);
+        }
 
         #endregion
 
         #region Sales, collections, messages
 
-        public void RunSales(TimeSpan interval) => Repeat(interval, "Sales", () =>
+        /// <summary>
+        /// Posts the unposted sales every interval and marks them posted.
+        /// </summary>
+        public void RunSales(TimeSpan interval)
         {
-            using var db = new V.EFDBContext();
-            var sales = db.Sales.Include(s => s.SaleItems).Where(s => s.ProcessedDate == null).ToList();
-            if (!sales.Any())
-                return;
-            var posted = sales.Select(s => new SaleDTO
+            Repeat(interval, "Sales", () =>
             {
-                TransactionId = s.TransactionId,
-                TransactionDate = s.TransactionDate,
-                GrandTotal = s.GrandTotal,
-                BadgeNum = s.BadgeNum,
-                PaymentTypeId = s.PaymentTypeId,
-                SaleItems = s.SaleItems.Select(i => new SaleItemDTO { ProductCode = i.ProductCode, ProductName = i.ProductName, Quantity = i.Quantity, Price = i.Price }).ToList()
-            }).ToList();
-            if (Post("api/sales", posted))
-            {
-                sales.ForEach(s => s.ProcessedDate = DateTime.Now);
-                db.SaveChanges();
-                LastSalePosted = DateTime.Now;
-            }
-        });
+                using (var db = new V.EFDBContext())
+                {
+                    var sales = db.Sales.Include(s => s.SaleItems).Where(s => s.ProcessedDate == null).ToList();
+
+                    if (!sales.Any())
+                    {
+                        return;
+                    }
+
+                    var posted = sales.Select(s => new SaleDTO
+                    {
+                        TransactionId = s.TransactionId,
+                        TransactionDate = s.TransactionDate,
+                        GrandTotal = s.GrandTotal,
+                        BadgeNum = s.BadgeNum,
+                        PaymentTypeId = s.PaymentTypeId,
+                        SaleItems = s.SaleItems.Select(i => new SaleItemDTO { ProductCode = i.ProductCode, ProductName = i.ProductName, Quantity = i.Quantity, Price = i.Price }).ToList()
+                    }).ToList();
+
+                    if (Post("api/sales", posted))
+                    {
+                        sales.ForEach(s => s.ProcessedDate = DateTime.Now);
+                        db.SaveChanges();
+                        LastSalePosted = DateTime.Now;
+                    }
+                }
+            });
+        }
 
         public void PostCollection()
         {
-            using var db = new V.EFDBContext();
-            var collections = db.Collections.Where(c => c.ProcessedDate == null).ToList();
-            if (!collections.Any())
-                return;
-            var posted = collections.Select(c => new CollectionDTO { CollectionDate = c.CollectionDate, Denomination = c.Denomination, Quantity = c.Quantity }).ToList();
-            if (Post("api/collections", posted))
+            using (var db = new V.EFDBContext())
             {
-                collections.ForEach(c => c.ProcessedDate = DateTime.Now);
-                db.SaveChanges();
-                LastCollectionPosted = DateTime.Now;
-                LastCollection = collections.Max(c => c.CollectionDate);
+                var collections = db.Collections.Where(c => c.ProcessedDate == null).ToList();
+
+                if (!collections.Any())
+                {
+                    return;
+                }
+
+                var posted = collections.Select(c => new CollectionDTO { CollectionDate = c.CollectionDate, Denomination = c.Denomination, Quantity = c.Quantity }).ToList();
+
+                if (Post("api/collections", posted))
+                {
+                    collections.ForEach(c => c.ProcessedDate = DateTime.Now);
+                    db.SaveChanges();
+                    LastCollectionPosted = DateTime.Now;
+                    LastCollection = collections.Max(c => c.CollectionDate);
+                }
             }
         }
 
-        public void RunPostCollections(TimeSpan interval) => Repeat(interval, "Collections", PostCollection);
+        public void RunPostCollections(TimeSpan interval)
+        {
+            Repeat(interval, "Collections", PostCollection);
+        }
 
         public void PostMessages()
         {
-            using var db = new V.EFDBContext();
-            var messages = db.Messages.Where(m => m.ProcessedDate == null).ToList();
-            if (!messages.Any())
-                return;
-            var posted = messages.Select(m => new MessageDTO { MessageType = m.MessageType, MessageTime = m.MessageTime, Receipient = m.Receipient, Subject = m.Subject, Body = m.Body }).ToList();
-            if (Post("api/messages", posted))
+            using (var db = new V.EFDBContext())
             {
-                messages.ForEach(m => m.ProcessedDate = DateTime.Now);
-                db.SaveChanges();
+                var messages = db.Messages.Where(m => m.ProcessedDate == null).ToList();
+
+                if (!messages.Any())
+                {
+                    return;
+                }
+
+                var posted = messages.Select(m => new MessageDTO { MessageType = m.MessageType, MessageTime = m.MessageTime, Receipient = m.Receipient, Subject = m.Subject, Body = m.Body }).ToList();
+
+                if (Post("api/messages", posted))
+                {
+                    messages.ForEach(m => m.ProcessedDate = DateTime.Now);
+                    db.SaveChanges();
+                }
             }
         }
 
-        public void RunPostMessages(TimeSpan interval) => Repeat(interval, "Messages", PostMessages);
+        public void RunPostMessages(TimeSpan interval)
+        {
+            Repeat(interval, "Messages", PostMessages);
+        }
 
         #endregion
 
-        public void RunUpdateWeather(TimeSpan interval) => Repeat(interval, "Weather", () =>
+        /// <summary>
+        /// Reads the location and then its weather from the back office every interval.
+        /// </summary>
+        public void RunUpdateWeather(TimeSpan interval)
         {
-            var location = Get<string>("api/location");
-            if (location == null)
-                return;
-            Location = location;
-            LastLocationUpdate = DateTime.Now;
-            Weather = Get<WeatherDTO>("api/weather" + new Dictionary<string, string> { { "location", location } }.ToQueryString()) ?? Weather;
-        });
-
-        public void RunUpdateBadges(TimeSpan interval) => Repeat(interval, "Badges", () =>
-        {
-            var badges = Get<List<BadgeDTO>>("api/badges");
-            if (badges == null)
-                return;
-            using var db = new V.EFDBContext();
-            foreach (var badge in badges.Where(b => b.BadgeNum != null))
+            Repeat(interval, "Weather", () =>
             {
-                var local = db.Badges.Find(badge.BadgeNum);
-                if (local == null)
-                    db.Badges.Add(local = new V.Badge { BadgeNum = badge.BadgeNum });
-                local.VendLimit = badge.VendLimit;
-            }
-            db.SaveChanges();
-        });
+                var location = Get<string>("api/location");
+
+                if (location == null)
+                {
+                    return;
+                }
+
+                Location = location;
+                LastLocationUpdate = DateTime.Now;
+                Weather = Get<WeatherDTO>("api/weather" + new Dictionary<string, string> { { "location", location } }.ToQueryString()) ?? Weather;
+            });
+        }
+
+        /// <summary>
+        /// Stores the back office's badge vend limits every interval.
+        /// </summary>
+        public void RunUpdateBadges(TimeSpan interval)
+        {
+            Repeat(interval, "Badges", () =>
+            {
+                var badges = Get<List<BadgeDTO>>("api/badges");
+
+                if (badges == null)
+                {
+                    return;
+                }
+
+                using (var db = new V.EFDBContext())
+                {
+                    foreach (var badge in badges.Where(b => b.BadgeNum != null))
+                    {
+                        var local = db.Badges.Find(badge.BadgeNum);
+
+                        if (local == null)
+                        {
+                            local = new V.Badge { BadgeNum = badge.BadgeNum };
+                            db.Badges.Add(local);
+                        }
+
+                        local.VendLimit = badge.VendLimit;
+                    }
+
+                    db.SaveChanges();
+                }
+            });
+        }
     }
 }

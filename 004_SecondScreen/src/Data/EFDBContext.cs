@@ -58,19 +58,13 @@ namespace SecondScreen.Database
         [DatabaseGenerated(DatabaseGeneratedOption.None)]
         public int Id { get; set; }
         public AdvertisementTypes AdvertisementType { get; set; }
-        public string Title { get; set; }
-        public DateTime? StartDate { get; set; }
-        public DateTime? EndDate { get; set; }
         public string DataFileGuid { get; set; }
-        public string MD5Hash { get; set; }
         public DateTime LastUpdated { get; set; }
     }
 
     public class DataFile
     {
         public string Id { get; set; }
-        public string Filename { get; set; }
-        public string MimeType { get; set; }
         public string MD5Hash { get; set; }
         public byte[] Data { get; set; }
         public DateTime Created { get; set; }

@@ -22,7 +22,6 @@ namespace SecondScreen.Configuration
         public string VengoAdUnitId { get; set; } = string.Empty;
         /// <summary>The back office the middleware syncs with.</summary>
         public string BackOfficeUrl { get; set; } = "http://127.0.0.1:8080/";
-        public string BackOfficeApiKey { get; set; } = string.Empty;
 
         public SecondScreenConfiguration LoadFromDB()
         {

@@ -5,6 +5,9 @@ namespace SecondScreen.Views
 {
     public partial class AdsView : UserControl
     {
-        public AdsView() => AvaloniaXamlLoader.Load(this);
+        public AdsView()
+        {
+            AvaloniaXamlLoader.Load(this);
+        }
     }
 }

@@ -5,6 +5,9 @@ namespace SecondScreen.Views
 {
     public partial class StatusFlashView : UserControl
     {
-        public StatusFlashView() => AvaloniaXamlLoader.Load(this);
+        public StatusFlashView()
+        {
+            AvaloniaXamlLoader.Load(this);
+        }
     }
 }
