@@ -64,10 +64,9 @@ namespace Tests
         [Fact]
         public void SettingsAreSeededAndReadBack()
         {
-            SS.EFDBContext.DbPath = Path.Combine(Path.GetTempPath(), $"ss-{Guid.NewGuid()}.db");
+            NewDatabase();
             using (var db = new SS.EFDBContext())
             {
-                db.RunInitializer();
                 db.RunInitializer();
                 Assert.Equal(typeof(SecondScreenConfiguration).GetProperties().Length, db.Settings.Count());
             }
@@ -82,6 +81,7 @@ namespace Tests
             config = new SecondScreenConfiguration().LoadFromDB();
             Assert.Equal((6010, true), (config.UDPPort, config.VengoEnabled));
         }
+
         [AvaloniaFact]
         public async Task StartBuildsTheServicesAndShowsTheLogoFullScreen()
         {
