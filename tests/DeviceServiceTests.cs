@@ -69,7 +69,7 @@ namespace Tests
             Assert.Equal(2.50m, result.Credit);
             Assert.Equal("72", result.Temperature);
             Assert.Equal(HealthStatus.DOOR_OPEN, result.HealthStatus);
-            Assert.Equal(MotionSensorStatus.UNKNOWN, result.MotionSensorStatus);
+            Assert.Equal(MotionSensorStatus.ENABLED, result.MotionSensorStatus);
             Assert.Equal(UCBMachineStatus.SELECTION_OK, result.CashlessStatus);
             Assert.Equal("A12", result.CashlessPendingSelection);
             Assert.True(result.EventsReady);

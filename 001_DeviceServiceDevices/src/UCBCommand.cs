@@ -15,13 +15,13 @@ namespace DeviceService.Devices
 	}
 
 	/// <summary>
-	/// DISABLED and ENABLED share the value 0, so the enum cannot tell them apart.
+	/// Numeric values match the single digit sent by the board, which Enum.TryParse accepts.
 	/// </summary>
 	public enum MotionSensorStatus
 	{
 		DISABLED = 0,
-		ENABLED = 0,
-		UNKNOWN = 1
+		ENABLED = 1,
+		UNKNOWN = 2
 	}
 
 	/// <summary>

@@ -356,7 +356,14 @@ namespace DeviceService.Devices
 				{
 					if ((this.CurrentCommand == null) || (this.commandComplete))
 					{
-						var command = this.commandQueue.Dequeue();
+						iUCBCommand command;
+
+						// Callers enqueue on their own threads, so the queue is only touched under
+						// its lock.
+						lock (this.commandQueue)
+						{
+							command = this.commandQueue.Dequeue();
+						}
 
 						ExecuteCommand(command);
 					}
@@ -566,11 +573,14 @@ namespace DeviceService.Devices
 
 		/// <summary>
 		/// Blocks the caller until the command completes or its own Timeout expires. commandQueue
-		/// is null until a board is found, and enqueueing then throws.
+		/// is null until a board is found, and locking it then throws.
 		/// </summary>
 		public iUCBResponse SubmitCommand(iUCBCommand command)
 		{
-			this.commandQueue.Enqueue(command);
+			lock (this.commandQueue)
+			{
+				this.commandQueue.Enqueue(command);
+			}
 
 			return command.GetResult();
 		}

@@ -129,10 +129,10 @@ namespace DeviceService
                     {
                         response = await Task<string>.Factory.StartNew(() =>
                         {
-                            // Matches the first dotted IPv4 quad in the dig output; the fields are
-                            // kept and written back to the shared ip and result members.
-                            ip = new Regex(@"((25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.){3}(25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)");
-                            result = ip.Match(ShellHelper.Bash(
+                            // Matches the first dotted IPv4 quad in the dig output; each call
+                            // keeps its own regex and match, so concurrent calls do not mix.
+                            Regex ip = new Regex(@"((25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.){3}(25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)");
+                            Match result = ip.Match(ShellHelper.Bash(
                                 string.Format("dig +short txt ch whoami.cloudflare @1.0.0.1")));
 
                             // An empty match means dig returned nothing usable, so NOT AVAILABLE
@@ -142,8 +142,10 @@ namespace DeviceService
                         });
                     } else
                     {
-                        HttpClient httpClient = new HttpClient();
-                        response = await httpClient.GetStringAsync("https://api.ipify.org");
+                        using (HttpClient httpClient = new HttpClient())
+                        {
+                            response = await httpClient.GetStringAsync("https://api.ipify.org");
+                        }
                     }
                 } else
                 {
@@ -329,7 +331,7 @@ namespace DeviceService
             // Only double quotes are escaped because the whole command is wrapped in quotes for
             // bash -c; other shell metacharacters pass through unchanged.
             var escapedArgs = cmd.Replace("\"", "\\\"");
-            var process = new Process()
+            using (var process = new Process()
             {
                 StartInfo = new ProcessStartInfo
                 {
@@ -339,13 +341,15 @@ namespace DeviceService
                     UseShellExecute = false,
                     CreateNoWindow = true,
                 }
-            };
-            process.Start();
-            // Stdout is read to the end before WaitForExit, so a full pipe buffer cannot stall the
-            // child process. Stderr is not redirected and is not captured.
-            string result = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            return result;
+            })
+            {
+                process.Start();
+                // Stdout is read to the end before WaitForExit, so a full pipe buffer cannot stall the
+                // child process. Stderr is not redirected and is not captured.
+                string result = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return result;
+            }
         }
     }
 }
