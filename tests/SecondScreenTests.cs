@@ -54,6 +54,21 @@ namespace Tests
             ads.HandleShutdown();
         }
 
+        /// <summary>
+        /// Sends one UDP datagram of sales, one per flag, to the running program.
+        /// </summary>
+        static void Send(params bool[] canceled)
+        {
+            using var udp = new UdpClient();
+            var json = "[" + string.Join(",", canceled.Select(c => $"{{\"Canceled\":{c.ToString().ToLower()},\"Processed\":\"2026-12-13T10:00:00\",\"Products\":[{{\"Count\":1,\"Name\":\"Cola\",\"Price\":\"$1.75\"}}]}}")) + "]";
+            udp.Send(Encoding.UTF8.GetBytes(json), new IPEndPoint(IPAddress.Loopback, App.MessagesHub.UDPPort));
+        }
+
+        static Timer ClearTimer(MainWindowViewModel vm)
+        {
+            return (Timer)typeof(MainWindowViewModel).GetField("clearTimer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(vm);
+        }
+
         static void NewDatabase()
         {
             SS.EFDBContext.DbPath = Path.Combine(Path.GetTempPath(), $"ss-{Guid.NewGuid()}.db");
@@ -127,6 +142,8 @@ namespace Tests
                 Assert.NotEqual(default, db.DataFiles.Find("promo-1").LastAccessed);
 
             var ads = new AdsViewModel(new SecondScreenConfiguration { ImageDisplayTime = 1 }) { Promotions = vm.VmAds.Promotions };
+            var offUiThread = false;
+            ads.PropertyChanged += (s, e) => offUiThread |= e.PropertyName == nameof(AdsViewModel.AdvertisementImage) && !Avalonia.Threading.Dispatcher.UIThread.CheckAccess();
             var ended = false;
             var recipient = new object();
             WeakReferenceMessenger.Default.Register<PromotionsMessage>(recipient, (r, m) => ended |= m.Value == MessageType.END_OF_PROMOTIONS);
@@ -136,6 +153,7 @@ namespace Tests
             await Until(() => ads.AdvertisementImage is Bitmap shown && shown != logo && shown.PixelSize.Width == 2);
             WeakReferenceMessenger.Default.UnregisterAll(recipient);
             StopCycle(ads);
+            Assert.False(offUiThread);
         }
 
         [AvaloniaFact]
@@ -160,12 +178,6 @@ namespace Tests
         {
             var vm = await Started();
             bool Shows(object content) => vm.VmMain.LeftContent == content || vm.VmMain.RightContent == content;
-            void Send(params bool[] canceled)
-            {
-                using var udp = new UdpClient();
-                var json = "[" + string.Join(",", canceled.Select(c => $"{{\"Canceled\":{c.ToString().ToLower()},\"Processed\":\"2026-12-13T10:00:00\",\"Products\":[{{\"Count\":1,\"Name\":\"Cola\",\"Price\":\"$1.75\"}}]}}")) + "]";
-                udp.Send(Encoding.UTF8.GetBytes(json), new IPEndPoint(IPAddress.Loopback, App.MessagesHub.UDPPort));
-            }
 
             // A promotion message clears a lone sale, even while it flashes, so what was shown is
             // recorded as it changes, and the list is checked with two sales.
@@ -184,7 +196,7 @@ namespace Tests
             await Until(() => flashes.Contains(Avalonia.Media.Colors.DarkOrange) && listed >= 4);
             listed = vm.VmSales.SalesContent.Children.Count;
 
-            var clearTimer = (Timer)typeof(MainWindowViewModel).GetField("clearTimer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(vm);
+            var clearTimer = ClearTimer(vm);
             clearTimer.Interval = 200;
             clearTimer.Start();
             await Until(() => vm.VmSales.SalesContent.Children.Count < listed);
@@ -194,6 +206,28 @@ namespace Tests
                 return vm.VmMain.FullContentVisible && vm.VmMain.FullContent == vm.VmAds;
             });
             Assert.Equal(Sides.FULL, vm.VmAds.DisplaySide);
+        }
+
+        [AvaloniaFact]
+        public async Task ASaleArrivingAfterOneFlashEndsAndBeforeTheNextIsKept()
+        {
+            var vm = await Started();
+            bool Shows(object content) => vm.VmMain.LeftContent == content || vm.VmMain.RightContent == content;
+            // The receipts' colours, oldest first; a promotion message may drop the oldest.
+            string Receipts() => string.Concat(vm.VmSales.SalesContent.Children.OfType<Avalonia.Controls.Border>().Select(b => b.Child)
+                .OfType<Avalonia.Controls.Grid>().Select(g => ((Avalonia.Media.SolidColorBrush)g.Background).Color == Avalonia.Media.Colors.DarkRed ? "C" : "S"));
+            ClearTimer(vm).Interval = 30000;
+            Send(false, false);
+            await Until(() => Shows(vm.VmStatus));
+            Send(true);
+            await Until(() => Receipts().EndsWith("SC"));
+            // The first flash ends while the second still runs; a sale then arrives.
+            await Until(() => Shows(vm.VmSales));
+            Send(false);
+            await Until(() => Receipts().EndsWith("CS"), 4);
+            await Task.Delay(4000);
+            Assert.EndsWith("CS", Receipts());
+            Assert.True(Shows(vm.VmSales));
         }
 
         [AvaloniaFact]

@@ -235,7 +235,7 @@ namespace SecondScreen.ViewModels
             {
               logger.Info("Vengo media cache loaded " + videoGuid + " @ " + videoUrl);
               df.LastAccessed = DateTime.Now;
-              context.SaveChangesAsync();
+              context.SaveChanges();
             }
 
             if (df != null)
@@ -747,7 +747,11 @@ namespace SecondScreen.ViewModels
       delayTimer.Stop();
       delayTimer.Start();
 
-      AdvertisementImage = Blank;
+      // AdvertisementImage is bound to the view, so it is set on the UI thread too.
+      Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
+      {
+        AdvertisementImage = Blank;
+      });
     }
 
     private static void SendPromoMessage(PromotionsMessage message) => WeakReferenceMessenger.Default.Send(message);

@@ -142,7 +142,7 @@ namespace SecondScreen.ViewModels
                     if (vm.Any())
                     {
                         VmAds.Promotions = vm;
-                        db.SaveChangesAsync();
+                        db.SaveChanges();
                     }
                     // At startup no sales are queued, so this sets the ads to full screen.
                     RemoveASale();
@@ -159,10 +159,14 @@ namespace SecondScreen.ViewModels
             try
             {
                 // Incoming sales are appended, so the newest sale is always last. A copy goes to
-                // the UI thread so the dispatched work never iterates the live list.
-                this.currentSales.AddRange(JsonConvert.DeserializeObject<List<SaleData>>(e));
-                
-                SalesUpdates(this.currentSales.ToList(), true);
+                // the UI thread so the dispatched work never iterates the live list. The UDP,
+                // timer and UI threads all change the list, so each does it under its lock.
+                lock (this.currentSales)
+                {
+                    this.currentSales.AddRange(JsonConvert.DeserializeObject<List<SaleData>>(e));
+
+                    SalesUpdates(this.currentSales.ToList(), true);
+                }
             }
             catch (Exception ex)
             {
@@ -172,23 +176,27 @@ namespace SecondScreen.ViewModels
 
         private void RemoveASale()
         {
-            // A single remaining sale is not removed here. Passing null clears all sales and
-            // returns the ads to full screen.
-            if (this.currentSales.Count > 1)
+            // A single remaining sale is not removed by index: all sales are cleared, and
+            // passing null returns the ads to full screen.
+            lock (this.currentSales)
             {
-                Console.WriteLine("removing sale . . . " + Environment.NewLine);
-                this.currentSales.RemoveAt(0); // remove the first item from the sales 
-                SalesUpdates(this.currentSales.ToList(), false);
-            }
-            else
-            {
-                SalesUpdates(null, false);
+                if (this.currentSales.Count > 1)
+                {
+                    Console.WriteLine("removing sale . . . " + Environment.NewLine);
+                    this.currentSales.RemoveAt(0); // remove the first item from the sales 
+                    SalesUpdates(this.currentSales.ToList(), false);
+                }
+                else
+                {
+                    this.currentSales.Clear();
+                    SalesUpdates(null, false);
+                }
             }
         }
 
         /// <summary>
-        /// Everything runs on the UI thread. currentSales is replaced by the passed list only once
-        /// the sales view is shown, either here or after the flash.
+        /// Everything runs on the UI thread. The passed list is a copy of currentSales, which
+        /// stays the one live list.
         /// </summary>
         private void SalesUpdates(List<SaleData>? sales = null, bool newSale = false)
         {
@@ -220,7 +228,6 @@ namespace SecondScreen.ViewModels
                     else
                     {
                         VmMain.SetContent(VmSales, VmAds);
-                        this.currentSales = sales;
                     }
                     // The clear timer runs only while more than one sale is queued. For example,
                     // three queued sales drop to two and then one, each after 30 seconds. The last
@@ -247,7 +254,6 @@ namespace SecondScreen.ViewModels
             VmMain.ClearContent();
             VmAds.DisplaySide = Sides.FULL;
             VmMain.SetContent(VmAds);
-            currentSales.Clear();
         }
 
         /// <summary>
@@ -266,8 +272,12 @@ namespace SecondScreen.ViewModels
                 await Task.Delay(statusDelay * 1000);
             }
 
-            VmMain.SetContent(VmSales, VmAds);
-            currentSales = sales;
+            // Sales may have arrived or been removed during the delay, so the live list is shown,
+            // not the one passed in.
+            lock (this.currentSales)
+            {
+                SalesUpdates(this.currentSales.ToList(), false);
+            }
         }
 
         public void KeyUpHandler(Avalonia.Input.Key key)

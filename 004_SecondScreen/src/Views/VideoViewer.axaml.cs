@@ -1,3 +1,4 @@
+using System;
 using Avalonia.Controls;
 using LibVLCSharp.Avalonia;
 using LibVLCSharp.Shared;
@@ -28,8 +29,12 @@ public class VideoViewer : Window
 
     public void LoadMedia(string path)
     {
-        // The Media must come from the same LibVLC instance the player was built with.
-        videoView.MediaPlayer.Media = new Media(vlcLib, path, FromType.FromPath);
+        // The Media must come from the same LibVLC instance the player was built with. The
+        // player keeps its own reference, so this one is released once it is set.
+        using (var media = new Media(vlcLib, path, FromType.FromPath))
+        {
+            videoView.MediaPlayer.Media = media;
+        }
     }
     
     public void Play()
@@ -51,6 +56,16 @@ public class VideoViewer : Window
     }
 
 
+
+    /// <summary>
+    /// The player and the LibVLC instance hold native resources, which go with the window.
+    /// </summary>
+    protected override void OnClosed(EventArgs e)
+    {
+        base.OnClosed(e);
+        mediaPlayer.Dispose();
+        vlcLib.Dispose();
+    }
 
     public void InitializeComponent(bool loadXaml = true, bool attachDevTools = true)
     {
