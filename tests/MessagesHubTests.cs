@@ -50,5 +50,23 @@ namespace Tests
             Assert.Equal("second", SendAndWait(hub, "second"));
             hub.Stop();
         }
+
+        [Fact]
+        public void AStartOnATakenPortEndsAndStartWorksOnceThePortIsFree()
+        {
+            var hub = new MessagesHub(new SecondScreenConfiguration { UDPPort = FreeUdpPort() });
+            var cts = typeof(MessagesHub).GetField("cts", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            using (var taken = new UdpClient(hub.UDPPort))
+            {
+                hub.Start();
+                for (int i = 0; i < 100 && cts.GetValue(hub) != null; i++)
+                {
+                    Thread.Sleep(50);
+                }
+            }
+            hub.Start();
+            Assert.Equal("free", SendAndWait(hub, "free"));
+            hub.Stop();
+        }
     }
 }

@@ -61,7 +61,21 @@ namespace UDPMessagesHub
             UdpReceiveResult message;
             Task.Factory.StartNew(async () =>
             {
-                using (UdpClient udpClient = new(UDPPort))
+                UdpClient udpClient;
+                try
+                {
+                    udpClient = new(UDPPort);
+                }
+                catch (SocketException ex)
+                {
+                    // The port is taken: nothing listens, and the token source is cleared so that
+                    // Start can try again.
+                    logger.Error(ex, "An exception was thrown while attempting to open UDP port " + UDPPort);
+                    cts.Dispose();
+                    cts = null;
+                    return;
+                }
+                using (udpClient)
                 {
                     while (!cts.IsCancellationRequested)
                     {
