@@ -130,9 +130,10 @@ namespace VentureControlCenter.ViewModels
                     ToggleKeyboardText = "HIDE OSK";
                     await Task.Factory.StartNew(() =>
                     {
-                        // The trailing & starts onboard in the background. StartNew keeps the
-                        // shell call off the UI thread.
-                        ShellHelper.Bash($"onboard -x 200 -y 800 -s 1520x400 &");
+                        // The trailing & starts onboard in the background, with its output away
+                        // from the pipe that Bash reads to the end. StartNew keeps the shell call
+                        // off the UI thread.
+                        ShellHelper.Bash($"onboard -x 200 -y 800 -s 1520x400 </dev/null &>/dev/null &");
                     });
                 }
             }
@@ -381,7 +382,7 @@ namespace VentureControlCenter.ViewModels
             // would end the argument early.
             var escapedArgs = cmd.Replace("\"", "\\\"");
 
-            var process = new System.Diagnostics.Process()
+            using (var process = new System.Diagnostics.Process()
             {
                 StartInfo = new System.Diagnostics.ProcessStartInfo
                 {
@@ -391,15 +392,16 @@ namespace VentureControlCenter.ViewModels
                     UseShellExecute = false,
                     CreateNoWindow = true,
                 }
-            };
+            })
+            {
+                process.Start();
+                // Standard output is read to the end before WaitForExit, because waiting first can
+                // deadlock once the child fills the pipe buffer.
+                string result = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
 
-            process.Start();
-            // Standard output is read to the end before WaitForExit, because waiting first can
-            // deadlock once the child fills the pipe buffer.
-            string result = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-
-            return result;
+                return result;
+            }
         }
     }
 }
