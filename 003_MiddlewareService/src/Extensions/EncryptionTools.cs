@@ -35,8 +35,8 @@ namespace MiddlewareService.Extensions
         {
             StringBuilder sb = new StringBuilder();
 
-            // Throws if input is null, since ComputeHash rejects a null array.
-            foreach (byte ba in MD5.Create().ComputeHash(input))
+            // Throws if input is null, since HashData rejects a null array.
+            foreach (byte ba in MD5.HashData(input))
             {
                 sb.Append($"{ba:X2}");
             }
