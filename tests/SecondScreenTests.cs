@@ -64,6 +64,14 @@ namespace Tests
             udp.Send(Encoding.UTF8.GetBytes(json), new IPEndPoint(IPAddress.Loopback, App.MessagesHub.UDPPort));
         }
 
+        /// <summary>
+        /// Whether the content stands on one side of the main view.
+        /// </summary>
+        static bool Shows(MainWindowViewModel vm, object content)
+        {
+            return vm.VmMain.LeftContent == content || vm.VmMain.RightContent == content;
+        }
+
         static Timer ClearTimer(MainWindowViewModel vm)
         {
             return (Timer)typeof(MainWindowViewModel).GetField("clearTimer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(vm);
@@ -177,7 +185,6 @@ namespace Tests
         public async Task SalesFromUdpFlashThenListBesideTheAdsAndTheClearTimerDropsTheOldest()
         {
             var vm = await Started();
-            bool Shows(object content) => vm.VmMain.LeftContent == content || vm.VmMain.RightContent == content;
 
             // A promotion message clears a lone sale, even while it flashes, so what was shown is
             // recorded as it changes, and the list is checked with two sales.
@@ -185,9 +192,9 @@ namespace Tests
             int listed = 0;
             vm.VmMain.PropertyChanged += (s, e) =>
             {
-                if (Shows(vm.VmStatus) && Shows(vm.VmAds) && vm.VmAds.DisplaySide != Sides.FULL && !vm.VmMain.FullContentVisible)
+                if (Shows(vm, vm.VmStatus) && Shows(vm, vm.VmAds) && vm.VmAds.DisplaySide != Sides.FULL && !vm.VmMain.FullContentVisible)
                     flashes.Add(vm.VmStatus.BgColor.Color);
-                if (Shows(vm.VmSales))
+                if (Shows(vm, vm.VmSales))
                     listed = vm.VmSales.SalesContent.Children.Count;
             };
             Send(false);
@@ -212,22 +219,21 @@ namespace Tests
         public async Task ASaleArrivingAfterOneFlashEndsAndBeforeTheNextIsKept()
         {
             var vm = await Started();
-            bool Shows(object content) => vm.VmMain.LeftContent == content || vm.VmMain.RightContent == content;
             // The receipts' colours, oldest first; a promotion message may drop the oldest.
             string Receipts() => string.Concat(vm.VmSales.SalesContent.Children.OfType<Avalonia.Controls.Border>().Select(b => b.Child)
                 .OfType<Avalonia.Controls.Grid>().Select(g => ((Avalonia.Media.SolidColorBrush)g.Background).Color == Avalonia.Media.Colors.DarkRed ? "C" : "S"));
             ClearTimer(vm).Interval = 30000;
             Send(false, false);
-            await Until(() => Shows(vm.VmStatus));
+            await Until(() => Shows(vm, vm.VmStatus));
             Send(true);
             await Until(() => Receipts().EndsWith("SC"));
             // The first flash ends while the second still runs; a sale then arrives.
-            await Until(() => Shows(vm.VmSales));
+            await Until(() => Shows(vm, vm.VmSales));
             Send(false);
             await Until(() => Receipts().EndsWith("CS"), 4);
             await Task.Delay(4000);
             Assert.EndsWith("CS", Receipts());
-            Assert.True(Shows(vm.VmSales));
+            Assert.True(Shows(vm, vm.VmSales));
         }
 
         [AvaloniaFact]

@@ -20,8 +20,6 @@ namespace DeviceService
         #region Private Member Variables
         private List<iDevice> devices;
         private const string NOT_AVAILABLE = "NOT AVAILABLE";
-        private Regex ip = default;
-        private Match result = default;
         private bool teamViewerFound = false;
         private string extIP = string.Empty;
 
