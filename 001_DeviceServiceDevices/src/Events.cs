@@ -78,7 +78,7 @@ namespace DeviceService.Devices
 
                                     this.events.Add(new UCBEvent()
                                     {
-                                        Event = (UCBEventTypes)Enum.ToObject(typeof(UCBEventTypes), eventID),
+                                        Event = (UCBEventTypes)eventID,
                                         Parameter = param,
                                         Occurance = DateTime.Now
                                     });

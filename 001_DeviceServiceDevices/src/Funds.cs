@@ -65,8 +65,8 @@ namespace DeviceService.Devices
                     resultObject = new FundsResult
                     {
                         Response = strResult,
-                        Cash = ((decimal)cashFund / 100m),
-                        Cashless = ((decimal)cashlessFund / 100m)
+                        Cash = cashFund / 100m,
+                        Cashless = cashlessFund / 100m
                     };
                 }
                 catch (Exception ex)

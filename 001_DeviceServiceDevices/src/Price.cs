@@ -48,22 +48,22 @@ namespace DeviceService.Devices
 					byte[] dest = new byte[this.response.Length - 9];
 					Buffer.BlockCopy(this.response, 7, dest, 0, this.response.Length - 9);
 
-					string s1 = Encoding.ASCII.GetString(dest);
+					string reply = Encoding.ASCII.GetString(dest);
 
-					string[] arrResult = s1.Split(';');
+					string[] arrResult = reply.Split(';');
 
-					var sqDollars = 0;
+					var amountCents = 0;
 					if (!String.IsNullOrEmpty(arrResult[0]))
 					{
-						if (!Int32.TryParse(arrResult[0], out sqDollars))
-							sqDollars = 0;
+						if (!Int32.TryParse(arrResult[0], out amountCents))
+							amountCents = 0;
 					}
 
-					var dtDollars = 0;
+					var discountedCents = 0;
 					if (!String.IsNullOrEmpty(arrResult[1]))
 					{
-						if (!Int32.TryParse(arrResult[1], out dtDollars))
-							dtDollars = 0;
+						if (!Int32.TryParse(arrResult[1], out discountedCents))
+							discountedCents = 0;
 					}
 
 
@@ -78,9 +78,9 @@ namespace DeviceService.Devices
 					// second character holds the machine status code.
 					result = new PriceResult
 					{
-						Response = s1,
-						Amount = (decimal)sqDollars / 100,
-						Discounted = (decimal)dtDollars / 100,
+						Response = reply,
+						Amount = (decimal)amountCents / 100,
+						Discounted = (decimal)discountedCents / 100,
 						Credit = (decimal)availableCredit / 100,
 						Status = VEUCB.ParseMachineStatus(arrResult[2]?.Substring(1, 1))
 

@@ -45,9 +45,9 @@ namespace DeviceService.Devices
 					byte[] dest = new byte[this.response.Length - 2];
 					Buffer.BlockCopy(this.response, 1, dest, 0, this.response.Length - 2);
 
-					string s1 = Encoding.ASCII.GetString(dest);
+					string reply = Encoding.ASCII.GetString(dest);
 
-					result = new UCBResponse { Response = s1.Replace("\u0002", String.Empty) };
+					result = new UCBResponse { Response = reply.Replace("\u0002", String.Empty) };
 				}
 				catch (Exception ex)
 				{

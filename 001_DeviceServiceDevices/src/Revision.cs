@@ -48,20 +48,20 @@ namespace DeviceService.Devices
 						byte[] dest = new byte[this.response.Length - 5];
 						Buffer.BlockCopy(this.response, 5, dest, 0, this.response.Length - 5);
 
-						string s1 = Encoding.ASCII.GetString(dest);
+						string reply = Encoding.ASCII.GetString(dest);
 
 						// Strips the trailing CR/LF.
-						s1 = s1.Remove(s1.Length - 2);
+						reply = reply.Remove(reply.Length - 2);
 
-						string[] parsedPart = s1.Split('-');
+						string[] parts = reply.Split('-');
 
 						// For example, "A-B-12" gives MachineId "A B" and FirmwareRelease "12".
 						// With no dash, MachineId is empty.
 						result = new RevisionResult
 						{
-							Response = s1,
-							MachineId = String.Join(' ', parsedPart.SkipLast(1).ToArray()),
-							FirmwareRelease = parsedPart.Last()
+							Response = reply,
+							MachineId = String.Join(' ', parts.SkipLast(1).ToArray()),
+							FirmwareRelease = parts.Last()
 						};
 					}
 				}

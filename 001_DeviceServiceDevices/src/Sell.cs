@@ -59,20 +59,20 @@ namespace DeviceService.Devices
 
 			this.response = response;
 
-			var responseMixedCase = Encoding.ASCII.GetString(response);
-			var sSell = this.objParams.Length == 2 ? String.Format("Selection:{0} Price:{1}", this.objParams) : String.Format("Selection: {0} Price: Default", this.objParams);
+			var replyText = Encoding.ASCII.GetString(response);
+			var selectionAndPrice = this.objParams.Length == 2 ? String.Format("Selection:{0} Price:{1}", this.objParams) : String.Format("Selection: {0} Price: Default", this.objParams);
 			// The tenth character of the reply holds the status code, which is the same byte
 			// GetResult reads at offset 8 plus 1. A reply shorter than ten characters throws into
 			// VEUCB's receive handler.
-			UCBMachineStatus sResult = VEUCB.ParseMachineStatus(responseMixedCase.Substring(9, 1));
+			UCBMachineStatus status = VEUCB.ParseMachineStatus(replyText.Substring(9, 1));
 
-			logger.Info(sResult.ToString() + " - " + sSell);
+			logger.Info(status.ToString() + " - " + selectionAndPrice);
 
 			if (this.SellStatusChanged != null)
-				this.SellStatusChanged(this, sResult);
+				this.SellStatusChanged(this, status);
 
 			// UNKNOWN counts as final, so an unparseable status still ends the 45 s wait.
-			if (finalStatus.Contains(sResult))
+			if (finalStatus.Contains(status))
 			{
 				this.Completed = true;
 				this.commandTimeout.Set();
@@ -102,9 +102,9 @@ namespace DeviceService.Devices
 					byte[] dest = new byte[this.response.Length - 10];
 					Buffer.BlockCopy(this.response, 8, dest, 0, this.response.Length - 10);
 
-					string s1 = Encoding.ASCII.GetString(dest);
+					string reply = Encoding.ASCII.GetString(dest);
 
-					string[] arrResult = s1.Split(';');
+					string[] arrResult = reply.Split(';');
 
 					var availableCredit = 0;
 					if (!String.IsNullOrEmpty(arrResult[1]))

@@ -43,14 +43,14 @@ namespace DeviceService.Devices
 					byte[] dest = new byte[this.response.Length - 10];
 					Buffer.BlockCopy(this.response, 8, dest, 0, this.response.Length - 10);
 
-					string s1 = Encoding.ASCII.GetString(dest);
-					s1 = s1.Trim();
+					string reply = Encoding.ASCII.GetString(dest);
+					reply = reply.Trim();
 
 					// More than three flag characters overflow resultFlags and throw, giving a
 					// null result. Fewer leave the remaining flags false.
-					for (int i = 0; i < s1.Length; i++)
+					for (int i = 0; i < reply.Length; i++)
 					{
-						resultFlags[i] = s1[i] == '1';
+						resultFlags[i] = reply[i] == '1';
 					}
 
 					result = new SlaveResult
@@ -58,7 +58,7 @@ namespace DeviceService.Devices
 						SlaveMachine1 = resultFlags[0],
 						SlaveMachine2 = resultFlags[1],
 						SlaveMachine3 = resultFlags[2],
-						Response = s1
+						Response = reply
 					};
 				}
 				catch (Exception ex)

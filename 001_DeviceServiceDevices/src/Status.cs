@@ -44,13 +44,9 @@ namespace DeviceService.Devices
 					byte[] dest = new byte[this.response.Length - 10];
 					Buffer.BlockCopy(this.response, 8, dest, 0, this.response.Length - 10);
 
-					string s1 = Encoding.ASCII.GetString(dest);
+					string reply = Encoding.ASCII.GetString(dest);
 
-					string[] arrResult = s1.Split(';');
-
-					var temperature = string.Empty;
-					var healthStatus = HealthStatus.UNKNOWN;
-					var eventsReady = false;
+					string[] arrResult = reply.Split(';');
 
 					var availableCredit = 0;
 					if (!String.IsNullOrEmpty(arrResult[1]))
@@ -63,13 +59,13 @@ namespace DeviceService.Devices
 					// second is the status code.
 					result = new StatusResult
 					{
-						Response = s1,
+						Response = reply,
 						Status = VEUCB.ParseMachineStatus(arrResult[0]?.Substring(1, 1)),
 						DoorOpen = arrResult[0]?.Substring(0, 1) == "1",
 						Credit = (decimal)availableCredit / 100,
-						Temperature = temperature,
-						HealthStatus = healthStatus,
-						EventsReady = eventsReady
+						Temperature = string.Empty,
+						HealthStatus = HealthStatus.UNKNOWN,
+						EventsReady = false
 					};
 
 					// Tagged fields are matched by the letter they contain, in this order, so a

@@ -45,9 +45,9 @@ namespace DeviceService.Devices
 					byte[] dest = new byte[this.response.Length - 10];
 					Buffer.BlockCopy(this.response, 8, dest, 0, this.response.Length - 10);
 
-					string s1 = Encoding.ASCII.GetString(dest);
+					string reply = Encoding.ASCII.GetString(dest);
 
-					result = new UCBResponse { Response = s1 };
+					result = new UCBResponse { Response = reply };
 				}
 				catch (Exception ex)
 				{

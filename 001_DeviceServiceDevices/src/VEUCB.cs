@@ -246,7 +246,7 @@ namespace DeviceService.Devices
 
 					// ReadLine strips the LF, so it is put back so the reply has the same shape as
 					// one seen on the live path.
-					bytes.Add(0x0A);
+					bytes.Add(LF);
 
 					status.SetResponse(bytes.ToArray());
 
@@ -398,7 +398,7 @@ namespace DeviceService.Devices
 
 				// This fixed 45 s cap applies to every command, separate from the per-command
 				// Timeout that GetResult waits on.
-				this.commandTimeout.WaitOne((int)45000);
+				this.commandTimeout.WaitOne(45000);
 
 				this.CurrentCommand = null;
 			}
@@ -489,7 +489,7 @@ namespace DeviceService.Devices
 				{
 					// We have a situation where the end of one command has been appended to the start of this one.
 
-					int idx = Array.IndexOf(message, (byte)STX);   // where does the new command start
+					int idx = Array.IndexOf(message, STX);   // where does the new command start
 
 					// If idx is 0, nothing is appended and the chunk is dropped.
 					if (idx > 0)

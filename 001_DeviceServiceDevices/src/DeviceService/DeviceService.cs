@@ -155,7 +155,7 @@ namespace DeviceService
 
                             if (ipParts != null && ipParts.Length > 1)
                             {
-                                return ipParts[1].Substring(0, ipParts[1].LastIndexOf("/")); ;
+                                return ipParts[1].Substring(0, ipParts[1].LastIndexOf("/"));
                             }
                             else
                             {
