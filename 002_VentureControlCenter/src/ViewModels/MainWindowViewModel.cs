@@ -290,15 +290,15 @@ namespace VentureControlCenter.ViewModels
             {
                 try
                 {
-                    var tmp = ShellHelper.Bash("sudo teamviewer --info | grep -o \"[0-9]*\"").Split(new[] { "\n", "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-                    foreach (string t in tmp)
+                    var teamViewerIdLines = ShellHelper.Bash("sudo teamviewer --info | grep -o \"[0-9]*\"").Split(new[] { "\n", "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                    foreach (string teamViewerIdLine in teamViewerIdLines)
                     {
                         // grep -o prints each digit run on its own line. The first run longer than
                         // six digits is taken as the ID. A run too long for Int64 throws, is
                         // caught below and leaves id at 0.
-                        if (t.Length > 6)
+                        if (teamViewerIdLine.Length > 6)
                         {
-                            id = Convert.ToInt64(t);
+                            id = Convert.ToInt64(teamViewerIdLine);
                             break;
                         }
                     }
