@@ -10,12 +10,12 @@ namespace MiddlewareService.Extensions
         /// Builds "?a=1&amp;b=x%20y" from {a:1, b:"x y"}; an empty dictionary yields an empty
         /// string, not a lone "?".
         /// </summary>
-        public static string ToQueryString(this Dictionary<string, string> nvc)
+        public static string ToQueryString(this Dictionary<string, string> parameters)
         {
             var sb = new StringBuilder();
             var first = true;
 
-            foreach (var pair in nvc)
+            foreach (var pair in parameters)
             {
                 // Only the first pair is prefixed with "?", every later pair with "&".
                 if (!first)
