@@ -171,7 +171,7 @@ namespace SecondScreen.ViewModels
 
     #endregion
 
-    private PromotionData GetVengoMedia(VAST Vast)
+    private PromotionData GetVengoMedia(VAST vast)
     {
       PromotionData promotionData = null;
 
@@ -728,11 +728,11 @@ namespace SecondScreen.ViewModels
 
       // GetProcessesByName kills every mplayer process on the machine, not only ones started by
       // this class.
-      Process[] pname = Process.GetProcessesByName("mplayer");
+      Process[] players = Process.GetProcessesByName("mplayer");
 
-      foreach (Process pstart in pname)
+      foreach (Process player in players)
       {
-        pstart.Kill();
+        player.Kill();
       }
 
       if (Program.VideoViewer != null)
@@ -796,11 +796,11 @@ namespace SecondScreen.ViewModels
 
     public void HandleShutdown()
     {
-      Process[] pname = Process.GetProcessesByName("mplayer");
+      Process[] players = Process.GetProcessesByName("mplayer");
 
-      foreach (Process pstart in pname)
+      foreach (Process player in players)
       {
-        pstart.Kill();
+        player.Kill();
       }
 
       if (Program.VideoViewer != null)

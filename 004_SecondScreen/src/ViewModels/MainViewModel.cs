@@ -49,7 +49,7 @@ namespace SecondScreen.ViewModels
 		private string tvid;
 
 		private DateTime end;
-		private bool ip1;
+		private bool ipAddressShown;
 
 		private iDeviceService deviceService;
 
@@ -84,21 +84,21 @@ namespace SecondScreen.ViewModels
 
 		private async void ShowIpAddress()
 		{
-			Task<string> t1 = deviceService.GetIPAddress(false);
+			Task<string> ipAddressTask = deviceService.GetIPAddress(false);
 
-			ip1 = false;
+			ipAddressShown = false;
 			// Polls every 250 ms until the address task completes or the 30-second deadline set in
 			// the constructor passes; after the deadline the address stays empty even if the task
 			// later finishes.
 			while (DateTime.Now <= end)
 			{
-				if (t1.IsCompleted && !ip1)
+				if (ipAddressTask.IsCompleted && !ipAddressShown)
 				{
-					IpAddress = $"{t1.Result} : {config.UDPPort}";
-					ip1 = true;
+					IpAddress = $"{ipAddressTask.Result} : {config.UDPPort}";
+					ipAddressShown = true;
 				}
 
-				if (ip1) break;
+				if (ipAddressShown) break;
 
 				await Task.Delay(250);
 			}

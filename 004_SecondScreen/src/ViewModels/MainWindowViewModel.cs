@@ -120,17 +120,17 @@ namespace SecondScreen.ViewModels
             {
                 using (var db = new Database.EFDBContext())
                 {
-                    var vm = new List<PromotionData>();
-                    var avt = db.Advertisements.Select(x => x).ToList();
-                    foreach (var x in avt)
+                    var promotions = new List<PromotionData>();
+                    var advertisements = db.Advertisements.ToList();
+                    foreach (var advertisement in advertisements)
                     {
-                        df = db.DataFiles.Where(d => d.Id == x.DataFileGuid).FirstOrDefault();
+                        df = db.DataFiles.Where(d => d.Id == advertisement.DataFileGuid).FirstOrDefault();
                         if (df != null)
                         {
-                            vm.Add(new PromotionData()
+                            promotions.Add(new PromotionData()
                             {
-                                PromotionType = x.AdvertisementType,
-                                ID = x.DataFileGuid,
+                                PromotionType = advertisement.AdvertisementType,
+                                ID = advertisement.DataFileGuid,
                                 Data = df.Data
                             });
                             // Every data file that is loaded gets its access time updated.
@@ -139,9 +139,9 @@ namespace SecondScreen.ViewModels
                     }
                     // When no data files are found, the previous promotions are kept and the
                     // access times are not saved.
-                    if (vm.Any())
+                    if (promotions.Any())
                     {
-                        VmAds.Promotions = vm;
+                        VmAds.Promotions = promotions;
                         db.SaveChanges();
                     }
                     // At startup no sales are queued, so this sets the ads to full screen.
@@ -342,7 +342,7 @@ namespace SecondScreen.ViewModels
                 {
                     salesSide = Sides.LEFT;
                     adsSide = Sides.RIGHT;
-                };
+                }
                 HandleMemory();
             }
 

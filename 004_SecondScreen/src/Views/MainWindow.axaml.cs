@@ -12,8 +12,8 @@ namespace SecondScreen.Views
         public MainWindow()
         {
             InitializeComponent();
-            this.Opened += MainWindow_Opened; ;
-            this.KeyUp += MainWindow_KeyUp; ;
+            this.Opened += MainWindow_Opened;
+            this.KeyUp += MainWindow_KeyUp;
         }
 
         private void InitializeComponent() => Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
