@@ -687,20 +687,26 @@ namespace SecondScreen.ViewModels
 
       currentMediaTicks = currentMediaTicks + 1;
 
+      // With Vengo off there are no quartiles to report; the mplayer check above still ends the video.
+      if (vengo == null)
+      {
+        return;
+      }
+
       // Each quartile flag ensures its event is sent at most once per playback.
-      if (vengo != null && currentMediaTicks > (totalMediaTicks * 0.25) && videoFirstQuartile == false)
+      if (currentMediaTicks > (totalMediaTicks * 0.25) && videoFirstQuartile == false)
       {
         vengo.AdTracking(adId, creativeId, VengoLibrary.EVENT_FIRST_QUARTILE);
         videoFirstQuartile = true;
       }
 
-      if (vengo != null && currentMediaTicks > (totalMediaTicks * 0.50) && videoMidpoint == false)
+      if (currentMediaTicks > (totalMediaTicks * 0.50) && videoMidpoint == false)
       {
         vengo.AdTracking(adId, creativeId, VengoLibrary.EVENT_MIDPOINT);
         videoMidpoint = true;
       }
 
-      if (vengo != null && currentMediaTicks > (totalMediaTicks * 0.75) && videoThirdQuartile == false)
+      if (currentMediaTicks > (totalMediaTicks * 0.75) && videoThirdQuartile == false)
       {
         vengo.AdTracking(adId, creativeId, VengoLibrary.EVENT_THIRD_QUARTILE);
         videoThirdQuartile = true;
