@@ -126,6 +126,10 @@ namespace Tests
             int updates = 0;
             middleware.APIConnectionUpdated += (s, e) => updates++;
             backOffice.Answer("api/location", "\"Springfield\"");
+            var image = File("image bytes");
+            var imageGuid = Guid.NewGuid();
+            backOffice.Answer("api/advertisements", new[] { new AdvertisementDTO { Id = 1, Title = "Image", MimeType = "image/png", DataFileGuid = imageGuid, MD5Hash = image.Md5 } });
+            backOffice.Answer($"api/datafiles/{imageGuid}", new DataFileDTO { DataFileGuid = imageGuid, Data = image.Data, MD5Hash = image.Md5 });
             middleware.Start();
             WaitFor(() => backOffice.Requests.Contains("POST /api/heartbeat"));
             var metadata = backOffice.Posted<MetadataDTO>("api/heartbeat").Single();
@@ -133,6 +137,7 @@ namespace Tests
             WaitFor(() => backOffice.Requests.Contains("GET /api/products") && backOffice.Requests.Contains("GET /api/advertisements")
                 && backOffice.Requests.Contains("GET /api/weather?location=Springfield"));
             Assert.DoesNotContain(backOffice.Requests, r => r.EndsWith("/api/sales") || r.EndsWith("/api/badges"));
+            WaitFor(() => { using (var db = new SS.EFDBContext()) { return db.Advertisements.Any(a => a.DataFileGuid == imageGuid.ToString()); } });
             Assert.NotNull(middleware.APIConnectionState);
             Assert.True(updates >= 1);
             middleware.Stop();

@@ -137,16 +137,17 @@ namespace MiddlewareService
                         request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
                     }
 
-                    APIConnectionState = http.SendAsync(request).GetAwaiter().GetResult();
-                    Online = APIConnectionState.IsSuccessStatusCode;
+                    var response = http.SendAsync(request).GetAwaiter().GetResult();
+                    APIConnectionState = response;
+                    Online = response.IsSuccessStatusCode;
 
-                    if (Online)
+                    if (response.IsSuccessStatusCode)
                     {
-                        answer = APIConnectionState.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+                        answer = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                     }
                     else
                     {
-                        logger.Warn($"The back office answered {(int)APIConnectionState.StatusCode} to {method} {path}");
+                        logger.Warn($"The back office answered {(int)response.StatusCode} to {method} {path}");
                     }
                 }
             }
